@@ -216,7 +216,7 @@ namespace DeidaraMod
                 var o = Owner;
                 // The snake's bite deals its damage once, at the moment it attaches. Other kinds
                 // deal nothing on contact.
-                if (o) { Combat.Source = "Snake.bite"; Combat.Deal(o, h, p, Tuning.ShotDamage.Value, 0.5f, o.RollCrit()); }
+                if (o) { Combat.Source = "Snake.bite"; Combat.Deal(o, h, p, Tuning.ShotDamage.Value, 0.5f, o.RollCrit(), Vector3.zero); }
             }
             if (Tuning.Verbose.Value) Plugin.Log.LogInfo($"DEIDARA_CLAY attach {kind} -> {v.name}");
         }

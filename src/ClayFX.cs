@@ -64,6 +64,7 @@ namespace DeidaraMod
             Crush = Fx.MakeEffect("DeidaraC4Crush", g => g.AddComponent<CrushFx>());
             Rupture = Fx.MakeEffect("DeidaraC4Rupture", g => g.AddComponent<RuptureFx>());
             C0 = Fx.MakeEffect("DeidaraC0", g => g.AddComponent<C0Fx>());
+            Stage.onStageStartGlobal += _ => Prewarm();
         }
 
         /// Builds the lazy particle systems, materials, textures, meshes and creature rigs once,

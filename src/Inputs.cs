@@ -231,7 +231,7 @@ namespace DeidaraMod
                 Section,
                 "Profile " + profile.fileName,
                 "",
-                "Extra skill 1 and 2 keys last chosen in this RoR2 profile (Madara restores them if they are lost). Delete the line to give this profile X and C again.");
+                "Extra skill 1 and 2 keys last chosen in this RoR2 profile (Deidara restores them if they are lost). Delete the line to give this profile X and C again.");
         }
 
         // Called when RoR2 applies a profile to Rewired. Stale bindings are repaired; once per

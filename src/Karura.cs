@@ -159,7 +159,7 @@ namespace DeidaraMod
                     if (!di.rejected) { GlobalEventManager.instance?.OnHitEnemy(di, hc.gameObject); GlobalEventManager.instance?.OnHitAll(di, hc.gameObject); }
                     Combat.Trace?.Invoke("DAMAGE source=C4.crush slot=Special victim=" + v.name + " proc=" + proc.ToString("0.00") + " rejected=" + di.rejected);
                     // pulse around the victim: 5m + its radius, ×0.25 damage, knockback
-                    foreach (var pc in Combat.Around(owner, v.corePosition, 5f + v.radius, enemy: true))
+                    foreach (var pc in Combat.Around(owner, v.corePosition, 5f + v.radius, sight: true))
                     {
                         if (pc.healthComponent == hc) continue;
                         float pu = run.Next(pc.healthComponent, out var pp) * 0.5f;   // half strength

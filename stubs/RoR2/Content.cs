@@ -1,0 +1,203 @@
+// Stand-in for RoR2's content loading (content packs and their providers), the catalogs built from them, survivor defs, language tokens and the application load event.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using RoR2.ContentManagement;
+using RoR2.Skills;
+using UnityEngine;
+
+namespace RoR2.ContentManagement
+{
+    public interface IContentPackProvider
+    {
+        string identifier { get; }
+        IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
+        IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
+        IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
+    }
+
+    public class ContentLoadArgs
+    {
+        public float progress;
+        public void ReportProgress(float fraction) { progress = fraction; }
+    }
+    public class LoadStaticContentAsyncArgs : ContentLoadArgs { }
+    public class FinalizeAsyncArgs : ContentLoadArgs { }
+    public class GetContentPackAsyncArgs : ContentLoadArgs { public ContentPack output = new ContentPack(); }
+
+    public delegate void AddContentPackProviderDelegate(IContentPackProvider provider);
+    public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
+
+    public static class ContentManager
+    {
+        public static event CollectContentPackProvidersDelegate collectContentPackProviders;
+        public static readonly List<ContentPack> loadedPacks = new List<ContentPack>();
+
+        // Collects the providers and runs each one's three loading steps to the end.
+        internal static void Load()
+        {
+            var providers = new List<IContentPackProvider>();
+            collectContentPackProviders?.Invoke(p => providers.Add(p));
+            loadedPacks.Clear();
+            foreach (var p in providers) Run(p.LoadStaticContentAsync(new LoadStaticContentAsyncArgs()));
+            foreach (var p in providers)
+            {
+                var args = new GetContentPackAsyncArgs();
+                Run(p.GenerateContentPackAsync(args));
+                loadedPacks.Add(args.output);
+            }
+            foreach (var p in providers) Run(p.FinalizeAsync(new FinalizeAsyncArgs()));
+        }
+
+        static void Run(IEnumerator e) { while (e.MoveNext()) if (e.Current is IEnumerator inner) Run(inner); }
+    }
+
+    interface IAssetCollection { void CopyFrom(object source); }
+
+    public class NamedAssetCollection<T> : IEnumerable<T>, IAssetCollection
+    {
+        readonly List<T> items = new List<T>();
+        public void Add(T[] assets) { items.AddRange(assets); }
+        public int Length { get { return items.Count; } }
+        public T this[int i] { get { return items[i]; } }
+        public IEnumerator<T> GetEnumerator() { return items.GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+        void IAssetCollection.CopyFrom(object source) { items.Clear(); items.AddRange((NamedAssetCollection<T>)source); }
+    }
+
+    public class ContentPack
+    {
+        public string identifier { get; private set; }
+        public readonly NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
+        public readonly NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
+        public readonly NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
+        public readonly NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
+        public readonly NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
+        public readonly NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
+
+        public static void Copy(ContentPack src, ContentPack dest)
+        {
+            dest.identifier = src.identifier;
+            foreach (var f in typeof(ContentPack).GetFields()) ((IAssetCollection)f.GetValue(dest)).CopyFrom(f.GetValue(src));
+        }
+    }
+}
+
+namespace RoR2
+{
+    public enum BodyIndex { None = -1 }
+    public enum SurvivorIndex { None = -1 }
+
+    public static class RoR2Application
+    {
+        public static Action onLoad;
+    }
+
+    public static class Language
+    {
+        internal static readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
+        public static string GetString(string token) { return token != null && tokens.TryGetValue(token, out var s) ? s : token; }
+    }
+
+    public class SurvivorDef : ScriptableObject
+    {
+        public string cachedName;
+        public GameObject bodyPrefab, displayPrefab;
+        public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken;
+        public Color primaryColor;
+        public float desiredSortPosition;
+        public SurvivorIndex survivorIndex = SurvivorIndex.None;
+    }
+
+    public class SkinDef : ScriptableObject
+    {
+        public string nameToken;
+        public Sprite icon;
+        public GameObject rootObject;
+    }
+
+    public static class ViewablesCatalog
+    {
+        public class Node
+        {
+            public string name; public bool isFolder; public Node parent;
+            public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; }
+        }
+    }
+
+    public static class BodyCatalog
+    {
+        static GameObject[] prefabs = new GameObject[0];
+        public static int bodyCount { get { return prefabs.Length; } }
+        public static GameObject GetBodyPrefab(BodyIndex i) { return (int)i >= 0 && (int)i < prefabs.Length ? prefabs[(int)i] : null; }
+        public static BodyIndex FindBodyIndex(GameObject bodyObject)
+        {
+            var b = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
+            return b ? b.bodyIndex : BodyIndex.None;
+        }
+        public static BodyIndex FindBodyIndex(string bodyName) { return (BodyIndex)Array.FindIndex(prefabs, p => p.name == bodyName); }
+
+        internal static void Set(List<GameObject> all)
+        {
+            prefabs = all.ToArray();
+            for (int i = 0; i < prefabs.Length; i++) prefabs[i].GetComponent<CharacterBody>().bodyIndex = (BodyIndex)i;
+        }
+    }
+
+    public static class SurvivorCatalog
+    {
+        static SurvivorDef[] defs = new SurvivorDef[0];
+        public static int survivorCount { get { return defs.Length; } }
+        public static SurvivorDef GetSurvivorDef(SurvivorIndex i) { return (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null; }
+        public static SurvivorIndex FindSurvivorIndex(string cachedName) { return (SurvivorIndex)Array.FindIndex(defs, d => d.cachedName == cachedName); }
+
+        internal static void Set(List<SurvivorDef> all)
+        {
+            defs = all.ToArray();
+            for (int i = 0; i < defs.Length; i++) defs[i].survivorIndex = (SurvivorIndex)i;
+        }
+    }
+
+    public static class BuffCatalog
+    {
+        public static BuffDef[] buffDefs = new BuffDef[0];
+        public static int buffCount { get { return buffDefs.Length; } }
+        public static BuffDef GetBuffDef(BuffIndex i) { return (int)i >= 0 && (int)i < buffDefs.Length ? buffDefs[(int)i] : null; }
+    }
+
+    public static class SkillCatalog
+    {
+        public static SkillDef[] allSkillDefs = new SkillDef[0];
+        public static SkillFamily[] allSkillFamilies = new SkillFamily[0];
+    }
+
+    // Builds every catalog from the loaded content packs, giving the defs their indices.
+    internal static class Catalogs
+    {
+        internal static void Build(List<ContentPack> packs)
+        {
+            var bodies = new List<GameObject>(); var survivors = new List<SurvivorDef>(); var skills = new List<SkillDef>();
+            // The game's own buffs come first, as its own content pack would.
+            var buffs = typeof(RoR2Content.Buffs).GetFields().Select(f => f.GetValue(null)).OfType<BuffDef>().ToList();
+            var families = new List<SkillFamily>();
+            foreach (var p in packs)
+            {
+                bodies.AddRange(p.bodyPrefabs); survivors.AddRange(p.survivorDefs); buffs.AddRange(p.buffDefs);
+                skills.AddRange(p.skillDefs); families.AddRange(p.skillFamilies);
+            }
+            BodyCatalog.Set(bodies);
+            SurvivorCatalog.Set(survivors);
+            BuffCatalog.buffDefs = buffs.ToArray();
+            for (int i = 0; i < buffs.Count; i++) buffs[i].buffIndex = (BuffIndex)i;
+            SkillCatalog.allSkillDefs = skills.ToArray();
+            for (int i = 0; i < skills.Count; i++) skills[i].skillIndex = i;
+            SkillCatalog.allSkillFamilies = families.ToArray();
+            for (int i = 0; i < families.Count; i++) families[i].catalogIndex = i;
+        }
+    }
+}
