@@ -52,7 +52,6 @@ namespace DeidaraMod
         {
             var go = new GameObject("DeidaraC3"); go.AddComponent<NetworkIdentity>(); go.AddComponent<C3Doll>();
             Prefab = PrefabAPI.InstantiateClone(go, "DeidaraC3"); Object.DestroyImmediate(go);
-            Plugin.NetworkPrefabs.Add(Prefab);
         }
 
         public static void Spawn(CharacterBody owner, Vector3 at, Quaternion rot)

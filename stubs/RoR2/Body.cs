@@ -271,10 +271,10 @@ namespace RoR2
             }
             bool was = isGrounded;
             isGrounded = false;
-            float foot = pos.y - half;
             bool mayLand = Time.fixedTime >= Motor.ungroundUntil && velocity.y <= 0.01f;
             float reach = 0.6f + Mathf.Max(0f, -delta.y) + (was ? 0.3f : 0.05f);
-            if (mayLand && Physics.Raycast(new Vector3(pos.x, foot + 0.6f, pos.z), Vector3.down, out RaycastHit g, reach, world, QueryTriggerInteraction.Ignore) && g.normal.y > 0.5f)
+            // Cast from the capsule centre, so a body spawned partly sunk into the ground is lifted onto it.
+            if (mayLand && Physics.Raycast(pos, Vector3.down, out RaycastHit g, half - 0.6f + reach, world, QueryTriggerInteraction.Ignore) && g.normal.y > 0.5f)
             {
                 pos.y = g.point.y + half;
                 if (!was) Land(-velocity.y, body);
@@ -407,6 +407,26 @@ namespace RoR2
         public bool isBoss;
         public readonly Loadout loadout = new Loadout();
         GameObject bodyInstance;
+        // Extra lives: a body lost with one left comes back where it fell, ReviveDelay seconds later.
+        public int extraLives;
+        public static float ReviveDelay = 2f;
+        float reviveAt = -1f;
+        Vector3 revivePos;
+
+        public bool IsExtraLifePendingServer() => reviveAt >= 0f;
+
+        internal void OnBodyDeath(CharacterBody body)
+        {
+            if (extraLives <= 0) return;
+            extraLives--; reviveAt = Time.fixedTime + ReviveDelay; revivePos = body.transform.position;
+        }
+
+        void FixedUpdate()
+        {
+            if (reviveAt < 0f || Time.fixedTime < reviveAt) return;
+            reviveAt = -1f;
+            SpawnBody(revivePos, Quaternion.identity);
+        }
 
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public GameObject GetBodyObject() => bodyInstance;

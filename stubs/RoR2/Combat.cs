@@ -89,6 +89,7 @@ namespace RoR2
             if (alive) return;
             var death = GetComponent<CharacterDeathBehavior>();
             if (death) death.OnDeath();
+            if (body && body.master) body.master.OnBodyDeath(body);
             GlobalEventManager.Died(new DamageReport { victim = this, victimBody = body });
         }
 
