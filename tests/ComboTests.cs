@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using RoR2;
 using UnityEngine;
 using Xunit;
@@ -11,7 +12,6 @@ namespace DeidaraMod.Tests
         static CharacterBody Setup(out CharacterBody foe)
         {
             CharacterBody me = Game.Stage();
-            me.baseCrit = 0f; me.RecalculateStats();
             foe = GameHost.SpawnEnemy(new Vector3(0f, 4f, 3f), true);
             GameHost.AimAt(foe.corePosition);
             // The chain position is process-wide; let any earlier swing's window run out.
@@ -22,15 +22,9 @@ namespace DeidaraMod.Tests
         // Damage the foe takes from him while the presses run, each press followed by its wait.
         static List<float> Swings(CharacterBody me, CharacterBody foe, string button, params float[] waits)
         {
-            var hits = new List<float>();
-            System.Action<DamageDealtMessage> note = m => { if (m.attacker == me.gameObject && m.victim == foe.gameObject) hits.Add(m.damage); };
-            GlobalEventManager.onClientDamageNotified += note;
-            try
-            {
-                foreach (float w in waits) { Game.Press(button); GameHost.Wait(w); }
-            }
-            finally { GlobalEventManager.onClientDamageNotified -= note; }
-            return hits;
+            int from = Game.Hits.Count;
+            foreach (float w in waits) { Game.Press(button); GameHost.Wait(w); }
+            return Game.Hits.Skip(from).Where(m => m.attacker == me.gameObject && m.victim == foe.gameObject).Select(m => m.damage).ToList();
         }
 
         [Fact]

@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using RoR2;
 using UnityEngine;
@@ -88,30 +86,24 @@ namespace DeidaraMod.Tests
         public void SnakesFallBiteAndStayArmed()
         {
             CharacterBody body = Game.Stage();
-            body.baseCrit = 0f; body.RecalculateStats();
             CharacterBody enemy = GameHost.SpawnEnemy(new Vector3(0f, 0.1f, 5f), false);
-            var hits = new List<DamageDealtMessage>();
-            Action<DamageDealtMessage> record = hits.Add;
-            GlobalEventManager.onClientDamageNotified += record;
-            try
-            {
-                Game.Press("utility");
-                GameHost.Hold("jump", true); GameHost.Wait(0.6f); GameHost.Hold("jump", false);
-                GameHost.Wait(0.5f);
-                Game.Press("primary");
-                GameHost.Wait(0.2f);
-                // Snakes are still in the air below the dragon.
-                var snakes = ClayCharge.All.Where(c => c.kind == ClayKind.Snake).ToList();
-                Assert.Equal(Tuning.SnakesPerDrop.Value, snakes.Count);
-                Assert.All(snakes, s => Assert.Equal(ClayState.Moving, s.state));
-                GameHost.Wait(3f);
-                // Each bites once on attaching, for ShotDamage x body damage, and stays armed on it.
-                Assert.All(snakes, s => { Assert.Equal(ClayState.Attached, s.state); Assert.Equal(enemy, s.Victim); });
-                var bites = hits.Where(h => h.victim == enemy.gameObject).ToList();
-                Assert.Equal(snakes.Count, bites.Count);
-                Assert.All(bites, h => Assert.Equal(Tuning.ShotDamage.Value * body.damage, h.damage, 3));
-            }
-            finally { GlobalEventManager.onClientDamageNotified -= record; }
+            var hits = Game.Hits;
+            hits.Clear();
+            Game.Press("utility");
+            GameHost.Hold("jump", true); GameHost.Wait(0.6f); GameHost.Hold("jump", false);
+            GameHost.Wait(0.5f);
+            Game.Press("primary");
+            GameHost.Wait(0.2f);
+            // Snakes are still in the air below the dragon.
+            var snakes = ClayCharge.All.Where(c => c.kind == ClayKind.Snake).ToList();
+            Assert.Equal(Tuning.SnakesPerDrop.Value, snakes.Count);
+            Assert.All(snakes, s => Assert.Equal(ClayState.Moving, s.state));
+            GameHost.Wait(3f);
+            // Each bites once on attaching, for ShotDamage x body damage, and stays armed on it.
+            Assert.All(snakes, s => { Assert.Equal(ClayState.Attached, s.state); Assert.Equal(enemy, s.Victim); });
+            var bites = hits.Where(h => h.victim == enemy.gameObject).ToList();
+            Assert.Equal(snakes.Count, bites.Count);
+            Assert.All(bites, h => Assert.Equal(Tuning.ShotDamage.Value * body.damage, h.damage, 3));
         }
     }
 }

@@ -14,6 +14,8 @@ namespace DeidaraMod.Tests
     public static class Game
     {
         public static readonly List<string> Log = new List<string>();
+        // Every hit the game reports, since the last Stage.
+        public static readonly List<DamageDealtMessage> Hits = new List<DamageDealtMessage>();
         static bool loaded;
 
         public static void Load()
@@ -22,13 +24,15 @@ namespace DeidaraMod.Tests
             loaded = true;
             BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "deidara-tests-" + System.Guid.NewGuid().ToString("N"));
             BepInEx.Logging.ManualLogSource.Logged += Log.Add;
+            GlobalEventManager.onClientDamageNotified += Hits.Add;
             var loader = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(loader);
             loader.AddComponent<Plugin>();
             GameHost.LoadContent();
         }
 
-        // A fresh world with Deidara spawned on the ground at the origin.
+        // A fresh world with Deidara spawned on the ground at the origin, with no crit chance so
+        // that damage is exact.
         public static CharacterBody Stage(int skin = 0, uint voice = 0)
         {
             Load();
@@ -38,7 +42,9 @@ namespace DeidaraMod.Tests
             GameHost.Choose("Deidara", skin, "DeidaraVoice", voice);
             GameHost.StartStage();
             CharacterBody body = GameHost.SpawnPlayer();
+            body.baseCrit = 0f; body.RecalculateStats();
             GameHost.Wait(0.2f);
+            Hits.Clear();
             return body;
         }
 

@@ -11,11 +11,9 @@ namespace DeidaraMod.Tests
         // Damage each victim takes while the game runs, as the game reports it.
         static List<DamageDealtMessage> Dealt(System.Action run)
         {
-            var got = new List<DamageDealtMessage>();
-            System.Action<DamageDealtMessage> add = got.Add;
-            GlobalEventManager.onClientDamageNotified += add;
-            try { run(); } finally { GlobalEventManager.onClientDamageNotified -= add; }
-            return got;
+            int from = Game.Hits.Count;
+            run();
+            return Game.Hits.Skip(from).ToList();
         }
 
         [Fact]
@@ -27,7 +25,6 @@ namespace DeidaraMod.Tests
             {
                 Tuning.C4BossCapFraction.Value = 0.02f;
                 CharacterBody player = Game.Stage();
-                player.baseCrit = 0f; player.RecalculateStats();
                 CharacterBody imp = GameHost.SpawnEnemy(new Vector3(0f, 1.5f, 16f), false);
                 CharacterBody boss = GameHost.SpawnEnemy(new Vector3(12f, 4.5f, 16f), true);
                 CharacterBody far = GameHost.SpawnEnemy(new Vector3(-120f, 1.5f, -120f), false);

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using RoR2;
 using UnityEngine;
@@ -12,7 +11,6 @@ namespace DeidaraMod.Tests
         public void EveryArmedChargeExplodesAndRepeatBlastsFallOff()
         {
             CharacterBody me = Game.Stage();
-            me.baseCrit = 0f; me.RecalculateStats();
             CharacterBody titan = GameHost.SpawnEnemy(new Vector3(0f, 4f, 8f), true);
             CharacterBody far = GameHost.SpawnEnemy(new Vector3(0f, 1.25f, -14f), false);
             GameHost.AimAt(titan.corePosition);
@@ -23,16 +21,11 @@ namespace DeidaraMod.Tests
             Assert.Equal(8, ClayOwner.ArmedCount(me));
             Assert.All(ClayCharge.All, c => Assert.Equal(titan, c.Victim));
 
-            var hits = new List<DamageDealtMessage>();
-            System.Action<DamageDealtMessage> note = m => { if (m.attacker == me.gameObject) hits.Add(m); };
-            GlobalEventManager.onClientDamageNotified += note;
-            try
-            {
-                Game.Press("extra1");
-                Assert.Equal("KatsuCast", Game.State(me, "Katsu"));
-                GameHost.Wait(1.5f);
-            }
-            finally { GlobalEventManager.onClientDamageNotified -= note; }
+            int from = Game.Hits.Count;
+            Game.Press("extra1");
+            Assert.Equal("KatsuCast", Game.State(me, "Katsu"));
+            GameHost.Wait(1.5f);
+            var hits = Game.Hits.Skip(from).Where(m => m.attacker == me.gameObject).ToList();
 
             Assert.Empty(ClayCharge.All);
             Assert.Equal(8, Katsu.LastCount);

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using RoR2;
 using UnityEngine;
@@ -13,15 +12,12 @@ namespace DeidaraMod.Tests
         {
             Game.Load();
             float cap = Tuning.C0BossCapFraction.Value, coef = Tuning.C0Damage.Value;
-            var hits = new List<DamageDealtMessage>();
-            System.Action<DamageDealtMessage> add = hits.Add;
-            GlobalEventManager.onClientDamageNotified += add;
+            var hits = Game.Hits;
             try
             {
                 Tuning.C0BossCapFraction.Value = 0.02f;
                 Tuning.C0Damage.Value = 5f;
                 CharacterBody player = Game.Stage();
-                player.baseCrit = 0f; player.RecalculateStats();
                 CharacterBody near = GameHost.SpawnEnemy(new Vector3(0f, 1.5f, 20f), false);
                 CharacterBody boss = GameHost.SpawnEnemy(new Vector3(-60f, 4.5f, 0f), true);
                 CharacterBody far = GameHost.SpawnEnemy(new Vector3(100f, 1.5f, 0f), false);
@@ -52,7 +48,6 @@ namespace DeidaraMod.Tests
             }
             finally
             {
-                GlobalEventManager.onClientDamageNotified -= add;
                 Tuning.C0BossCapFraction.Value = cap; Tuning.C0Damage.Value = coef;
             }
         }
