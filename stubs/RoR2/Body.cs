@@ -67,8 +67,6 @@ namespace RoR2
         public int maxJumpCount { get; private set; }
 
         readonly Dictionary<BuffDef, int> buffs = new Dictionary<BuffDef, int>();
-        readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
-        sealed class TimedBuff { public BuffDef def; public float timer; }
         bool statsDirty, sprinting;
         float aimTimer;
 
@@ -84,7 +82,6 @@ namespace RoR2
         public bool isBoss => master && master.isBoss;
         public bool isElite => false;
         public bool isFlying => !characterMotor || characterMotor.isFlying;
-        public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool hasEffectiveAuthority => NetworkServer.active;
         public bool shouldAim => aimTimer > 0f;
 
@@ -105,15 +102,7 @@ namespace RoR2
 
         void FixedUpdate()
         {
-            float dt = Time.fixedDeltaTime;
-            aimTimer -= dt;
-            for (int i = timedBuffs.Count - 1; i >= 0; i--)
-            {
-                var t = timedBuffs[i];
-                if ((t.timer -= dt) > 0f) continue;
-                timedBuffs.RemoveAt(i);
-                RemoveBuff(t.def);
-            }
+            aimTimer -= Time.fixedDeltaTime;
             if (statsDirty) RecalculateStats();
         }
 
@@ -162,22 +151,8 @@ namespace RoR2
             statsDirty = true;
         }
 
-        // A timed buff that cannot stack refreshes its timer; a stacking one adds a stack with its own timer.
-        public void AddTimedBuff(BuffDef d, float duration)
-        {
-            if (!d) return;
-            if (!d.canStack)
-                foreach (var t in timedBuffs)
-                    if (t.def == d) { t.timer = Mathf.Max(t.timer, duration); return; }
-            timedBuffs.Add(new TimedBuff { def = d, timer = duration });
-            AddBuff(d);
-        }
-
-        public void ClearTimedBuffs(BuffDef d)
-        {
-            for (int i = timedBuffs.Count - 1; i >= 0; i--)
-                if (timedBuffs[i].def == d) { timedBuffs.RemoveAt(i); RemoveBuff(d); }
-        }
+        // Nothing here adds timed buffs, so there are none to clear.
+        public void ClearTimedBuffs(BuffDef d) { }
 
         public bool HasBuff(BuffDef d) => GetBuffCount(d) > 0;
         public int GetBuffCount(BuffDef d) => d && buffs.TryGetValue(d, out int n) ? n : 0;
@@ -360,11 +335,10 @@ namespace RoR2
         {
             public bool down, wasDown, hasPressBeenClaimed;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { hasPressBeenClaimed &= newState; wasDown = down; down = newState; }
         }
 
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
         public Vector3 moveVector;
         Vector3 aim = Vector3.forward;
         public Vector3 aimDirection { get => aim; set { if (value.sqrMagnitude > 1e-8f) aim = value.normalized; } }
@@ -428,7 +402,6 @@ namespace RoR2
             SpawnBody(revivePos, Quaternion.identity);
         }
 
-        public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public GameObject GetBodyObject() => bodyInstance;
         public CharacterBody GetBody() => bodyInstance ? bodyInstance.GetComponent<CharacterBody>() : null;
 

@@ -79,13 +79,12 @@ namespace RoR2
         public LocalUser localUserViewer;
         public Camera sceneCam;
         public ICameraStateProvider overrideCam { get; private set; }
-        public float overrideBlend;
         public CameraState cameraState;
 
         void OnEnable() { list.Add(this); }
         void OnDisable() { list.Remove(this); }
 
-        public void SetOverrideCam(ICameraStateProvider newOverrideCam, float lerpDuration = 1f) { overrideCam = newOverrideCam; overrideBlend = lerpDuration; }
+        public void SetOverrideCam(ICameraStateProvider newOverrideCam, float lerpDuration = 1f) { overrideCam = newOverrideCam; }
 
         void LateUpdate()
         {

@@ -104,7 +104,6 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
         public bool isBullseye;
         public short indexInGroup;
         public Collider collider => GetComponent<Collider>();

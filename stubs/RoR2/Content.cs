@@ -101,7 +101,6 @@ namespace RoR2
     public static class Language
     {
         internal static readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
-        public static string GetString(string token) { return token != null && tokens.TryGetValue(token, out var s) ? s : token; }
     }
 
     public class SurvivorDef : ScriptableObject
@@ -133,7 +132,6 @@ namespace RoR2
     public static class BodyCatalog
     {
         static GameObject[] prefabs = new GameObject[0];
-        public static int bodyCount { get { return prefabs.Length; } }
         public static GameObject GetBodyPrefab(BodyIndex i) { return (int)i >= 0 && (int)i < prefabs.Length ? prefabs[(int)i] : null; }
         public static BodyIndex FindBodyIndex(GameObject bodyObject)
         {
@@ -152,7 +150,6 @@ namespace RoR2
     public static class SurvivorCatalog
     {
         static SurvivorDef[] defs = new SurvivorDef[0];
-        public static int survivorCount { get { return defs.Length; } }
         public static SurvivorDef GetSurvivorDef(SurvivorIndex i) { return (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null; }
         public static SurvivorIndex FindSurvivorIndex(string cachedName) { return (SurvivorIndex)Array.FindIndex(defs, d => d.cachedName == cachedName); }
 
@@ -166,14 +163,6 @@ namespace RoR2
     public static class BuffCatalog
     {
         public static BuffDef[] buffDefs = new BuffDef[0];
-        public static int buffCount { get { return buffDefs.Length; } }
-        public static BuffDef GetBuffDef(BuffIndex i) { return (int)i >= 0 && (int)i < buffDefs.Length ? buffDefs[(int)i] : null; }
-    }
-
-    public static class SkillCatalog
-    {
-        public static SkillDef[] allSkillDefs = new SkillDef[0];
-        public static SkillFamily[] allSkillFamilies = new SkillFamily[0];
     }
 
     // Builds every catalog from the loaded content packs, giving the defs their indices.
@@ -181,23 +170,17 @@ namespace RoR2
     {
         internal static void Build(List<ContentPack> packs)
         {
-            var bodies = new List<GameObject>(); var survivors = new List<SurvivorDef>(); var skills = new List<SkillDef>();
+            var bodies = new List<GameObject>(); var survivors = new List<SurvivorDef>();
             // The game's own buffs come first, as its own content pack would.
             var buffs = typeof(RoR2Content.Buffs).GetFields().Select(f => f.GetValue(null)).OfType<BuffDef>().ToList();
-            var families = new List<SkillFamily>();
             foreach (var p in packs)
             {
                 bodies.AddRange(p.bodyPrefabs); survivors.AddRange(p.survivorDefs); buffs.AddRange(p.buffDefs);
-                skills.AddRange(p.skillDefs); families.AddRange(p.skillFamilies);
             }
             BodyCatalog.Set(bodies);
             SurvivorCatalog.Set(survivors);
             BuffCatalog.buffDefs = buffs.ToArray();
             for (int i = 0; i < buffs.Count; i++) buffs[i].buffIndex = (BuffIndex)i;
-            SkillCatalog.allSkillDefs = skills.ToArray();
-            for (int i = 0; i < skills.Count; i++) skills[i].skillIndex = i;
-            SkillCatalog.allSkillFamilies = families.ToArray();
-            for (int i = 0; i < families.Count; i++) families[i].catalogIndex = i;
         }
     }
 }

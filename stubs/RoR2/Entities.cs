@@ -168,7 +168,6 @@ namespace EntityStates
             if (xl && xb)
             {
                 HandleSkill(xl.extraFirst, ref xb.extraSkill1); HandleSkill(xl.extraSecond, ref xb.extraSkill2);
-                HandleSkill(xl.extraThird, ref xb.extraSkill3); HandleSkill(xl.extraFourth, ref xb.extraSkill4);
             }
         }
 

@@ -8,12 +8,12 @@ namespace ExtraSkillSlots
     [RequireComponent(typeof(ExtraInputBankTest))]
     public class ExtraSkillLocator : MonoBehaviour
     {
-        public GenericSkill extraFirst, extraSecond, extraThird, extraFourth;
+        public GenericSkill extraFirst, extraSecond;
     }
 
     public class ExtraInputBankTest : MonoBehaviour
     {
-        public InputBankTest.ButtonState extraSkill1, extraSkill2, extraSkill3, extraSkill4;
+        public InputBankTest.ButtonState extraSkill1, extraSkill2;
     }
 
     public class RewiredAction

@@ -84,7 +84,7 @@ namespace RoR2
             var hcap = box.AddComponent<CapsuleCollider>();
             hcap.radius = radius; hcap.height = height;
             var hb = box.AddComponent<HurtBox>();
-            hb.healthComponent = hc; hb.hurtBoxGroup = group; hb.isBullseye = true;
+            hb.healthComponent = hc; hb.isBullseye = true;
             group.hurtBoxes = new[] { hb };
             go.AddComponent<ModelLocator>().modelTransform = model.transform;
             return go;

@@ -16,7 +16,6 @@ namespace RoR2.Skills
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
         public bool fullRestockOnAssign = true, resetCooldownTimerOnUse, beginSkillCooldownOnSkillEnd, isCombatSkill = true, mustKeyPress;
         public bool cancelSprintingOnActivation = true, canceledFromSprinting;
-        public int skillIndex = -1;
 
         public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
 
@@ -48,7 +47,6 @@ namespace RoR2.Skills
 
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
-        public int catalogIndex = -1;
         public SkillDef defaultSkillDef => defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
     }
 }

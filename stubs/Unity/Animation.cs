@@ -7,7 +7,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
-    public enum AnimationBlendMode { Blend, Additive }
     public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
 
     public struct Keyframe
@@ -135,9 +134,7 @@ namespace UnityEngine
         public bool enabled;
         public WrapMode wrapMode;
         public int layer;
-        public AnimationBlendMode blendMode;
         public float length => clip.length;
-        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
         public static implicit operator bool(AnimationState s) => s is not null;
 
         internal WrapMode Wrap => wrapMode != WrapMode.Default ? wrapMode : owner.wrapMode;
@@ -186,7 +183,6 @@ namespace UnityEngine
         public int GetClipCount() => clips.Count;
         public AnimationClip GetClip(string name) => this[name]?.clip;
         public bool isPlaying => States.Any(s => s.enabled);
-        public bool IsPlaying(string name) => this[name]?.enabled == true;
 
         public void AddClip(AnimationClip c, string newName)
         {

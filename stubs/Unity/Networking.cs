@@ -21,8 +21,6 @@ namespace UnityEngine.Networking
         static uint last;
         internal static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
         public NetworkInstanceId netId { get; private set; }
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
         public bool hasAuthority => true;
         // The host's own player object; set by whoever makes the local player.
         public bool isLocalPlayer { get; set; }
@@ -43,8 +41,6 @@ namespace UnityEngine.Networking
         NetworkIdentity id;
         public NetworkIdentity netIdentity => id ? id : id = GetComponent<NetworkIdentity>();
         public NetworkInstanceId netId => netIdentity ? netIdentity.netId : default;
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
         public bool hasAuthority => !netIdentity || netIdentity.hasAuthority;
         public bool isLocalPlayer => netIdentity && netIdentity.isLocalPlayer;
         public uint syncVarDirtyBits { get; private set; }

@@ -292,7 +292,6 @@ namespace UnityEngine
         public Texture GetTexture(string n) => p.TryGetValue(Shader.PropertyToID(n), out var o) ? o as Texture : null;
         public void SetTextureScale(string n, Vector2 s) => p[Shader.PropertyToID(n + "_ST.scale")] = s;
         public void EnableKeyword(string k) => kw.Add(k);
-        public bool IsKeywordEnabled(string k) => kw.Contains(k);
     }
 
     public class Light : Behaviour

@@ -62,7 +62,6 @@ namespace UnityEngine
 
         public Color32[] GetPixels32(int miplevel = 0) => (Color32[])mips[miplevel].Clone();
         public void SetPixels32(Color32[] colors, int miplevel = 0) => Array.Copy(colors, mips[miplevel], mips[miplevel].Length);
-        public Color[] GetPixels(int miplevel = 0) => Array.ConvertAll(mips[miplevel], c => (Color)c);
         public void SetPixels(Color[] colors, int miplevel = 0)
         {
             var m = mips[miplevel];
