@@ -33,5 +33,25 @@ namespace DeidaraMod.Tests
             fire.GetParticles(ps);
             Assert.Contains(ps, p => p.startSize == 0.9f && (p.position - point).magnitude < 0.01f);
         }
+
+        [Fact]
+        public void AKatsuBlastThrowsShardsThatShrinkAway()
+        {
+            Game.Stage();
+            GameHost.SpawnEnemy(new Vector3(0f, 1.25f, 8f), false);
+            Game.Press("secondary");
+            GameHost.Wait(3f);
+            Game.Press("extra1");
+            ShrinkAway[] shards = { };
+            for (int i = 0; i < 60 && shards.Length == 0; i++) { GameLoop.Tick(); shards = Object.FindObjectsOfType<ShrinkAway>(); }
+            Assert.NotEmpty(shards);
+            ShrinkAway shard = shards[0];
+            float size = shard.transform.localScale.x;
+            GameHost.Wait(0.4f);
+            Assert.True(shard.transform.localScale.x < size * 0.8f);
+            // Each lives at most 1.3 s.
+            GameHost.Wait(1f);
+            Assert.False(shard);
+        }
     }
 }
