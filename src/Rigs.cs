@@ -27,7 +27,7 @@ namespace DeidaraMod
         public static Material Clay => clay ? clay : clay = Lit(new Color(0.9f, 0.88f, 0.82f));
         public static Material ClayWarm => clayWarm ? clayWarm : clayWarm = Lit(new Color(0.95f, 0.8f, 0.62f));
 
-        static Material Lit(Color c) => new Material(Shader.Find("Hopoo Games/Deferred/Standard")) { color = c };
+        static Material Lit(Color c) => new Material(Shader.Find("Standard")) { color = c };
 
         // A clay creature scaled by scale; a role missing from the pack gives none.
         public static GameObject Creature(string id, Transform parent = null, float scale = 1f)
