@@ -50,6 +50,19 @@ namespace DeidaraMod.Tests
         }
 
         [Fact]
+        public void HoldingThePrimaryChainsTheWholeString()
+        {
+            CharacterBody me = Setup(out CharacterBody foe);
+            float d = me.damage;
+            int from = Game.Hits.Count;
+            GameHost.Hold("primary", true);
+            GameHost.Wait(1.8f);
+            GameHost.Hold("primary", false);
+            var hits = Game.Hits.Skip(from).Where(m => m.victim == foe.gameObject).Select(m => m.damage).Take(3);
+            Assert.Equal(new[] { Tuning.M1Hit1.Value * d, Tuning.M1Hit2.Value * d, Tuning.M1Hit3.Value * d }, hits);
+        }
+
+        [Fact]
         public void TheComboSlowsMovementUntilItEndsOrHeSteersAfterTheHit()
         {
             CharacterBody me = Setup(out _);
