@@ -18,6 +18,8 @@ namespace DeidaraMod.Tests
             Assert.Equal(visual.Rig, visual.Presentation.Find("Rig"));
             GameHost.SpawnEnemy(new Vector3(0f, 1.25f, 8f), false);
             GameHost.AimAt(new Vector3(0f, 1f, 8f));
+            // The chain position is process-wide; an earlier test's swing window runs out first.
+            GameHost.Wait(1f);
             // The first combo swing plays its gesture over the base clip.
             Game.Press("primary");
             GameHost.Wait(0.05f);
