@@ -21,6 +21,7 @@ static class Program
         GameHost.LoadContent();
         Console.WriteLine(Help);
         string line;
+        int heard = 0;
         while ((line = Console.ReadLine()) != null)
         {
             var w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -28,6 +29,12 @@ static class Program
             if (w[0] == "quit") break;
             try { Run(w); }
             catch (Exception e) { Console.WriteLine("error: " + e.Message); }
+            // What the sound engine was asked to play meanwhile.
+            for (; heard < AkSoundEngine.Posted.Count; heard++)
+            {
+                var sound = AkSoundEngine.Posted[heard];
+                Console.WriteLine("sound " + sound.eventName + " on " + (sound.gameObject ? sound.gameObject.name : "-"));
+            }
         }
     }
 

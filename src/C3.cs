@@ -45,7 +45,7 @@ namespace DeidaraMod
         public static float Force = 2000f;
 
         CharacterBody owner;
-        float speed, fallen, born;
+        float speed, fallen;
         bool landed;
 
         public static void Build()
@@ -63,7 +63,6 @@ namespace DeidaraMod
 
         void Start()
         {
-            born = Time.fixedTime;
             Rigs.Creature("C3", transform);
             Grow();
         }
@@ -86,8 +85,6 @@ namespace DeidaraMod
             transform.position += Vector3.down * step;
             fallen += step;
             Grow();
-            // A doll that finds no ground (a pit) is dropped without a blast.
-            if (NetworkServer.active && Time.fixedTime - born > 20f) NetworkServer.Destroy(gameObject);
         }
 
         // From a fifth of C3Scale to all of it over the minimum drop, so it is full size at impact.

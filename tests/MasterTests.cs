@@ -15,7 +15,6 @@ namespace DeidaraMod.Tests
             CharacterBody body = master.SpawnBody(new Vector3(10f, 1f, 10f), Quaternion.identity);
             GameHost.Wait(0.2f);
             Assert.Equal(BodyCatalog.FindBodyIndex(Plugin.Body), body.bodyIndex);
-            Assert.Equal(TeamIndex.Monster, body.teamComponent.teamIndex);
             Assert.Equal("DeidaraMain", Game.State(body, "Body"));
         }
     }

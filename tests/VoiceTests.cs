@@ -135,6 +135,11 @@ namespace DeidaraMod.Tests
                 GameHost.Wait(gap);
                 ComboString();
                 Assert.Equal(2, Count(at, "Atk1", "Atk3"));
+                // At chance 0 a string past the gap stays quiet.
+                Tuning.PrimaryVoiceChance.Value = 0f;
+                GameHost.Wait(gap);
+                ComboString();
+                Assert.Equal(2, Count(at, "Atk1", "Atk3"));
             }
             finally { Tuning.PrimaryVoiceChance.Value = chance; Tuning.PrimaryVoiceCooldown.Value = gap; }
         }

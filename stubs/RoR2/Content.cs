@@ -176,6 +176,7 @@ namespace RoR2
             foreach (var p in packs)
             {
                 bodies.AddRange(p.bodyPrefabs); survivors.AddRange(p.survivorDefs); buffs.AddRange(p.buffDefs);
+                foreach (var e in p.effectDefs) EffectCatalog.prefabs.Add(e.prefab);
             }
             BodyCatalog.Set(bodies);
             SurvivorCatalog.Set(survivors);

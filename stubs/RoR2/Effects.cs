@@ -26,12 +26,19 @@ namespace RoR2
         public EffectDef(GameObject prefab) { this.prefab = prefab; }
     }
 
+    // The effect prefabs of the loaded content packs; only these can be spawned.
+    public static class EffectCatalog
+    {
+        internal static readonly System.Collections.Generic.HashSet<GameObject> prefabs = new System.Collections.Generic.HashSet<GameObject>();
+    }
+
     public static class EffectManager
     {
         // The copy of the data is in place before the effect's Start runs; on a single-player host transmit changes nothing.
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
             if (!effectPrefab || effectData == null) return;
+            if (!EffectCatalog.prefabs.Contains(effectPrefab)) { System.Console.WriteLine("[Warning: EffectManager] " + effectPrefab.name + " is not in the effect catalog"); return; }
             var go = Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
             var ec = go.GetComponent<EffectComponent>();
             if (ec) ec.effectData = effectData.Clone();

@@ -1,4 +1,4 @@
-// Stand-in for the ExtraSkillSlots library: four extra skill slots on a body, their input buttons, and their Rewired actions with default keys.
+// Stand-in for the ExtraSkillSlots library: two extra skill slots on a body, their input buttons, and their Rewired actions with default keys.
 using RoR2;
 using Rewired;
 using UnityEngine;
