@@ -234,11 +234,6 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, sb.ToString());
         }
 
-        public ConfigEntryBase this[ConfigDefinition key] { get { return entries[key]; } }
-        public ICollection<ConfigDefinition> Keys { get { return entries.Keys; } }
-        public int Count { get { return entries.Count; } }
-        public bool ContainsKey(ConfigDefinition key) { return entries.ContainsKey(key); }
-        public bool Remove(ConfigDefinition key) { return entries.Remove(key); }
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() { return entries.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }

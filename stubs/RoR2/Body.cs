@@ -156,11 +156,6 @@ namespace RoR2
 
         public bool HasBuff(BuffDef d) => GetBuffCount(d) > 0;
         public int GetBuffCount(BuffDef d) => d && buffs.TryGetValue(d, out int n) ? n : 0;
-        public int GetBuffCount(BuffIndex i)
-        {
-            foreach (var kv in buffs) if (kv.Key.buffIndex == i) return kv.Value;
-            return 0;
-        }
     }
 
     // Moves the body by its velocity: walking toward moveDirection, gravity in the air, landing on and

@@ -39,8 +39,6 @@ namespace UnityEngine
         }
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) =>
             new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
-        public static AnimationCurve Constant(float t0, float t1, float v) =>
-            new AnimationCurve(new Keyframe(t0, v), new Keyframe(t1, v));
 
         // Cubic Hermite between the keys either side of t, clamped outside the keys.
         public float Evaluate(float t)
@@ -219,14 +217,6 @@ namespace UnityEngine
             Fade(s, 1f, fadeLength, false);
         }
 
-        public void Blend(string animation, float targetWeight = 1f, float fadeLength = 0.3f)
-        {
-            var s = this[animation];
-            if (s == null) return;
-            s.enabled = true;
-            Fade(s, targetWeight, fadeLength, false);
-        }
-
         static void Fade(AnimationState s, float to, float len, bool stop)
         {
             if (len <= 0f) { s.weight = to; s.fading = false; if (stop && to <= 0f) s.Halt(); return; }
@@ -234,7 +224,6 @@ namespace UnityEngine
         }
 
         public void Stop() { foreach (var s in States) s.Halt(); }
-        public void Stop(string name) => this[name]?.Halt();
 
         void Start()
         {

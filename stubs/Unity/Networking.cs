@@ -9,8 +9,6 @@ namespace UnityEngine.Networking
         public uint Value { get; }
         public NetworkInstanceId(uint value) { Value = value; }
         public bool IsEmpty() => Value == 0;
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
         public override bool Equals(object o) => o is NetworkInstanceId n && n.Value == Value;
         public override int GetHashCode() => (int)Value;
         public override string ToString() => Value.ToString();
@@ -21,9 +19,6 @@ namespace UnityEngine.Networking
         static uint last;
         internal static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
         public NetworkInstanceId netId { get; private set; }
-        public bool hasAuthority => true;
-        // The host's own player object; set by whoever makes the local player.
-        public bool isLocalPlayer { get; set; }
 
         internal void Assign()
         {
@@ -38,11 +33,6 @@ namespace UnityEngine.Networking
 
     public class NetworkBehaviour : MonoBehaviour
     {
-        NetworkIdentity id;
-        public NetworkIdentity netIdentity => id ? id : id = GetComponent<NetworkIdentity>();
-        public NetworkInstanceId netId => netIdentity ? netIdentity.netId : default;
-        public bool hasAuthority => !netIdentity || netIdentity.hasAuthority;
-        public bool isLocalPlayer => netIdentity && netIdentity.isLocalPlayer;
         public uint syncVarDirtyBits { get; private set; }
         public void SetDirtyBit(uint bits) => syncVarDirtyBits |= bits;
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
@@ -63,11 +53,6 @@ namespace UnityEngine.Networking
 
         public static GameObject FindLocalObject(NetworkInstanceId netId) =>
             NetworkIdentity.spawned.TryGetValue(netId.Value, out var i) && i ? i.gameObject : null;
-    }
-
-    public static class NetworkClient
-    {
-        public static bool active = true;
     }
 
     public static class ClientScene
@@ -99,7 +84,6 @@ namespace UnityEngine.Networking
     {
         readonly BinaryReader r;
         public NetworkReader(byte[] buffer) => r = new BinaryReader(new MemoryStream(buffer));
-        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
         public bool ReadBoolean() => r.ReadBoolean();
         public byte ReadByte() => r.ReadByte();
         public short ReadInt16() => r.ReadInt16();

@@ -23,7 +23,6 @@ namespace UnityEngine
             public MinMaxCurve(float c) : this() { constantMin = constantMax = c; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve c) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curve = c; }
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public static implicit operator MinMaxCurve(float c) => new MinMaxCurve(c);
             // t is the normalised life time, lerp the per-particle random between min and max.
             public float Evaluate(float t, float lerp) => mode switch
@@ -42,7 +41,6 @@ namespace UnityEngine
             public Gradient gradient;
             public MinMaxGradient(Color c) : this() { colorMin = colorMax = c; }
             public MinMaxGradient(Gradient g) : this() { mode = ParticleSystemGradientMode.Gradient; gradient = g; }
-            public Color color { get => colorMax; set => colorMin = colorMax = value; }
             public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c);
             public static implicit operator MinMaxGradient(Gradient g) => new MinMaxGradient(g);
             public Color Evaluate(float t, float lerp) => mode switch
@@ -250,7 +248,6 @@ namespace UnityEngine
         }
 
         public int particleCount { get { Sim(); return live.Count; } }
-        public bool isPlaying { get { Sim(); return playing == true; } }
 
         public void Emit(int count) { Sim(); Spawn(count, null); }
         public void Emit(EmitParams emitParams, int count) { Sim(); Spawn(count, emitParams); }
@@ -290,11 +287,6 @@ namespace UnityEngine
                 s.playing = s.emitting = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.live.Clear();
             }
-        }
-
-        public void Clear(bool withChildren = true)
-        {
-            foreach (var s in Family(withChildren)) { s.Sim(); s.live.Clear(); }
         }
     }
 

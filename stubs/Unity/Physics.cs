@@ -19,8 +19,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     // A collider's world shape: a core (point, segment or oriented box) grown by a radius.
@@ -167,7 +165,6 @@ namespace UnityEngine
         public bool isTrigger;
         public Collider() { all.Add(this); }
         public bool enabled { get => on; set => on = value; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         internal virtual Shape World() => default;
         public Bounds bounds
         {
@@ -297,8 +294,6 @@ namespace UnityEngine
             => First(Cast(origin, direction, 0f, maxDistance, layerMask, q), out hitInfo);
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast(origin, direction, out _, maxDistance, layerMask, q);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var l = Cast(ray.origin, ray.direction, 0f, maxDistance, layerMask, q);

@@ -21,7 +21,6 @@ namespace UnityEngine
         [SerializeField] Material[] mats = new Material[0];
         public bool enabled = true, forceRenderingOff, receiveShadows = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-        public int sortingOrder;
         MaterialPropertyBlock block;
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => mats = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = value == null ? new Material[0] : (Material[])value.Clone(); }
@@ -264,7 +263,6 @@ namespace UnityEngine
         public void SetVector(string n, Vector4 f) => p[Shader.PropertyToID(n)] = f;
         public void SetTexture(string n, Texture t) => p[Shader.PropertyToID(n)] = t;
         public Color GetColor(string n) => p.TryGetValue(Shader.PropertyToID(n), out var o) && o is Color c ? c : default;
-        public float GetFloat(string n) => p.TryGetValue(Shader.PropertyToID(n), out var o) && o is float f ? f : 0f;
     }
 
     // Fields are plain collections, so Instantiate gives the copy its own.
@@ -285,7 +283,6 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => B.SetColor(n, c);
         public Color GetColor(string n) => B.GetColor(n);
         public void SetFloat(string n, float f) => B.SetFloat(n, f);
-        public float GetFloat(string n) => B.GetFloat(n);
         public void SetInt(string n, int i) => B.SetFloat(n, i);
         public void SetVector(string n, Vector4 v) => B.SetVector(n, v);
         public void SetTexture(string n, Texture t) => B.SetTexture(n, t);
