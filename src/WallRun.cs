@@ -17,9 +17,13 @@ namespace DeidaraMod
 
         public static void Install()
         {
-            // The angle rule compares rises, so the configured angle is turned into one, once.
-            minRise = Mathf.Sin(Tuning.WallMinimumAngle.Value * Mathf.Deg2Rad);
+            // The angle rule compares rises, so the configured angle is turned into one, and again
+            // whenever the setting changes.
+            Rise();
+            Tuning.WallMinimumAngle.SettingChanged += (sender, args) => Rise();
         }
+
+        static void Rise() { minRise = Mathf.Sin(Tuning.WallMinimumAngle.Value * Mathf.Deg2Rad); }
 
         void Awake()
         {

@@ -71,20 +71,15 @@ namespace DeidaraMod.Tests
             // WallSpeed) takes over.
             Assert.True(Try(-20f, Vector3.right).x < speed - 1f);
             Assert.True(Try(0f, new Vector3(1f, 0f, -1f)).x < speed - 1f);
-            // The angle is read at Install: at 0 only level or rising runs stay on.
+            // A changed angle applies at once: at 0 only level or rising runs stay on.
             float was = Tuning.WallMinimumAngle.Value;
             try
             {
                 Tuning.WallMinimumAngle.Value = 0f;
-                WallRun.Install();
                 Assert.True(Try(-8f, Vector3.right).x < speed - 1f);
                 Assert.Equal(speed, Try(0f, Vector3.right).x, 2);
             }
-            finally
-            {
-                Tuning.WallMinimumAngle.Value = was;
-                WallRun.Install();
-            }
+            finally { Tuning.WallMinimumAngle.Value = was; }
         }
     }
 }

@@ -135,6 +135,7 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T value;
+        public event EventHandler SettingChanged;
         internal ConfigEntry(ConfigFile file, ConfigDefinition def, T defaultValue, ConfigDescription description)
             : base(file, def, typeof(T), defaultValue, description) { value = (T)Clamp(defaultValue); }
 
@@ -146,6 +147,7 @@ namespace BepInEx.Configuration
                 value = (T)Clamp(value);
                 if (Equals(this.value, value)) return;
                 this.value = value;
+                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }
