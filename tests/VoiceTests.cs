@@ -48,19 +48,18 @@ namespace DeidaraMod.Tests
 
                 // At chance 1 a kill inside the chatter gap stays quiet, one after it speaks.
                 Lines.KillChance = 1f;
-                foe = GameHost.SpawnEnemy(new Vector3(0f, 1f, 3f), false);
-                GameHost.AimAt(foe.corePosition);
-                at = AkSoundEngine.Posted.Count;
-                ComboString();
-                Assert.False(foe.healthComponent.alive);
-                Assert.Equal(0, Count(at, "Useless", "NoUse"));
+                int KillOne()
+                {
+                    CharacterBody next = GameHost.SpawnEnemy(new Vector3(0f, 1f, 3f), false);
+                    GameHost.AimAt(next.corePosition);
+                    int from = AkSoundEngine.Posted.Count;
+                    ComboString();
+                    Assert.False(next.healthComponent.alive);
+                    return Count(from, "Useless", "NoUse");
+                }
+                Assert.Equal(0, KillOne());
                 GameHost.Wait(Lines.ChatterGap);
-                foe = GameHost.SpawnEnemy(new Vector3(0f, 1f, 3f), false);
-                GameHost.AimAt(foe.corePosition);
-                at = AkSoundEngine.Posted.Count;
-                ComboString();
-                Assert.False(foe.healthComponent.alive);
-                Assert.Equal(1, Count(at, "Useless", "NoUse"));
+                Assert.Equal(1, KillOne());
             }
             finally { Lines.KillChance = kill; Tuning.PrimaryVoiceChance.Value = grunt; }
         }
