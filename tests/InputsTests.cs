@@ -88,6 +88,7 @@ namespace DeidaraMod.Tests
         [Fact]
         public void RememberedKeysComeBackOnAProfilesFirstCheck()
         {
+            Game.Load();
             // Remembered in an earlier session; the slot the user bound to G stays his.
             Entry("T1Restore").Value = "V,B:1";
             KeyboardMap applied = Apply("T1Restore", map => Rebind(map, Extra2, KeyCode.G));

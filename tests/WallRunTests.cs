@@ -62,6 +62,7 @@ namespace DeidaraMod.Tests
         [Fact]
         public void SteepDownwardOrAwayInputLetsGo()
         {
+            Game.Load();
             float speed = Tuning.WallSpeed.Value;
             // 8 degrees down is within the default -12: a held diagonal run.
             Vector3 v = Try(-8f, Vector3.right);
