@@ -370,11 +370,13 @@ namespace DeidaraMod
             Vector3 horiz = new Vector3(vel.x, 0f, vel.z);
             Vector3 ahead = horiz.sqrMagnitude > 1f ? horiz.normalized : (base.characterDirection ? base.characterDirection.forward : o.transform.forward);
             Vector3 side = Vector3.Cross(Vector3.up, ahead);
+            // The snakes start 2.4 m below the feet, or 1 m above the ground under the ride where that is nearer.
+            float below = Physics.Raycast(o.footPosition, Vector3.down, out RaycastHit g, 3.40f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? g.distance - 1f : 2.40f;
             for (int i = 0; i < n; i++)
             {
                 // Offsets centre on zero: n = 3 gives -1, 0, 1.
                 float off = n > 1 ? i - (n - 1) * 0.5f : 0f;
-                Vector3 pos = o.footPosition + Vector3.down * 2.40f + ahead * 2.5f + side * off * 2.2f;
+                Vector3 pos = o.footPosition + Vector3.down * Mathf.Min(2.40f, below) + ahead * 2.5f + side * off * 2.2f;
                 // Snakes never rise. They fall at 3 plus the ride's descent rate, up to 15.
                 Vector3 sv = new Vector3(vel.x, Mathf.Clamp(vel.y, -12f, 0f) - 3f, vel.z) + side * off * 2.5f;
                 ClayCharge.SpawnSnake(o, pos, sv);

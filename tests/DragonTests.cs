@@ -105,5 +105,20 @@ namespace DeidaraMod.Tests
             Assert.Equal(snakes.Count, bites.Count);
             Assert.All(bites, h => Assert.Equal(Tuning.ShotDamage.Value * body.damage, h.damage, 3));
         }
+
+        [Fact]
+        public void ADropAtTheLowestHoverBitesAnEnemyBelow()
+        {
+            CharacterBody body = Game.Stage();
+            CharacterBody enemy = GameHost.SpawnEnemy(new Vector3(0f, 0.1f, 5f), false);
+            Game.Press("utility");
+            // Sprint held descends until the ride hovers at its floor, 3.2 m above the ground.
+            GameHost.Hold("sprint", true); GameHost.Wait(4f); GameHost.Hold("sprint", false);
+            Assert.Equal(DragonRide.MinAltitude + 1f, body.transform.position.y, 1);
+            Game.Press("primary");
+            GameHost.Wait(3f);
+            Assert.Contains(Game.Hits, h => h.victim == enemy.gameObject);
+            Assert.Contains(ClayCharge.All, c => c.kind == ClayKind.Snake && c.Victim == enemy);
+        }
     }
 }
