@@ -9,7 +9,7 @@ using UnityEngine;
 
 static class Program
 {
-    const string Help = "commands: lobby | pick <survivor> [skin] [voice 0|1] | stage | spawn | enemy <x> <y> <z> [boss] | hold <button> | release <button> | move <x> <z> | aim <x> <y> <z> | wait <seconds> | kill | status | quit\n"
+    const string Help = "commands: lobby | pick <survivor> [skin] [voice 0|1] | stage | spawn | enemy <x> <y> <z> [boss|elite|<master>] | hold <button> | release <button> | move <x> <z> | aim <x> <y> <z> | wait <seconds> | bind <extra1|extra2> <key> | life | kill | status | quit\n"
         + "buttons: primary secondary utility special extra1 extra2 jump sprint";
 
     static void Main(string[] args)
@@ -49,11 +49,22 @@ static class Program
             case "pick": GameHost.Choose(w[1], w.Length > 2 ? int.Parse(w[2]) : 0, w.Length > 3 ? "DeidaraVoice" : null, w.Length > 3 ? uint.Parse(w[3]) : 0); break;
             case "stage": GameHost.StartStage(); break;
             case "spawn": GameHost.SpawnPlayer(); break;
-            case "enemy": GameHost.SpawnEnemy(new Vector3(F(w[1]), F(w[2]), F(w[3])), w.Length > 4 && w[4] == "boss"); break;
+            case "enemy":
+                var at = new Vector3(F(w[1]), F(w[2]), F(w[3]));
+                string kind = w.Length > 4 ? w[4] : "";
+                if (kind == "" || kind == "boss" || kind == "elite") GameHost.SpawnEnemy(at, kind == "boss", kind == "elite");
+                else GameHost.SpawnMaster(kind, at);
+                break;
             case "hold": case "release": GameHost.Hold(w[1], w[0] == "hold"); break;
             case "move": GameHost.Move(new Vector3(F(w[1]), 0f, F(w[2]))); break;
             case "aim": GameHost.AimAt(new Vector3(F(w[1]), F(w[2]), F(w[3]))); break;
             case "wait": GameHost.Wait(F(w[1])); break;
+            case "bind":
+                var action = w[1] == "extra1" ? ExtraSkillSlots.RewiredAction.FirstExtraSkill : w[1] == "extra2" ? ExtraSkillSlots.RewiredAction.SecondExtraSkill : null;
+                if (action == null) throw new ArgumentException("no action " + w[1]);
+                GameHost.Bind(action.ActionId, Enum.Parse<KeyCode>(w[2], true));
+                break;
+            case "life": GameHost.PlayerMaster.extraLives++; break;
             case "kill": GameHost.Kill(player); break;
             case "status":
                 foreach (var s in GameHost.Status()) Console.WriteLine(s);

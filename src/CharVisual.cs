@@ -67,8 +67,11 @@ namespace DeidaraMod
                 if (SkinOrder[i] > 0) HairChain.Attach(v.outfits[i], SkinOrder[i], hair.ToArray(), v.Rig, all);
             }
             v.Wear(0);
-            if (SharedSkins != null) return;
-            SharedSkins = new SkinDef[SkinOrder.Length];
+            // The game offers the skins of the model's skin controller; both models get the one set.
+            var controller = model.GetComponent<ModelSkinController>();
+            if (!controller) controller = model.AddComponent<ModelSkinController>();
+            if (SharedSkins != null) { controller.skins = SharedSkins; return; }
+            SharedSkins = controller.skins = new SkinDef[SkinOrder.Length];
             for (int i = 0; i < SkinOrder.Length; i++)
             {
                 var s = ScriptableObject.CreateInstance<SkinDef>();

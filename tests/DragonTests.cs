@@ -120,5 +120,25 @@ namespace DeidaraMod.Tests
             Assert.Contains(Game.Hits, h => h.victim == enemy.gameObject);
             Assert.Contains(ClayCharge.All, c => c.kind == ClayKind.Snake && c.Victim == enemy);
         }
+
+        [Fact]
+        public void ASprintTapStartsTheBombingPassAndAHoldBlocksIt()
+        {
+            CharacterBody body = Game.Stage();
+            Game.Press("utility");
+            GameHost.Hold("jump", true); GameHost.Wait(1f); GameHost.Hold("jump", false);
+            GameHost.AimAt(body.transform.position + Vector3.back * 1000f);
+            GameHost.Move(Vector3.back);
+            GameHost.Wait(3f);
+            Assert.Equal(Tuning.RideSpeed.Value, DragonRide.LastSpeed, 0);
+            // A tap goes on sprinting after the key is let go, at the bombing pass's speed.
+            Game.Press("sprint", 0.1f);
+            GameHost.Wait(3f);
+            Assert.True(DragonRide.LastSpeed > Tuning.RideSprint.Value, "flew at " + DragonRide.LastSpeed);
+            // A hold descends and ends the pass.
+            GameHost.Hold("sprint", true); GameHost.Wait(0.5f);
+            Assert.True(DragonRide.LastDescending && !body.isSprinting);
+            GameHost.Hold("sprint", false);
+        }
     }
 }

@@ -22,7 +22,7 @@ namespace DeidaraMod.Tests
         public void KillsByDeidaraAreVoicedOnceBossesAlwaysOthersByChanceAndGap()
         {
             Game.Load();
-            float kill = Lines.KillChance, grunt = Tuning.PrimaryVoiceChance.Value;
+            float kill = Lines.KillChance, elite = Lines.EliteKillChance, grunt = Tuning.PrimaryVoiceChance.Value;
             try
             {
                 Tuning.PrimaryVoiceChance.Value = 0f;
@@ -48,9 +48,9 @@ namespace DeidaraMod.Tests
 
                 // At chance 1 a kill inside the chatter gap stays quiet, one after it speaks.
                 Lines.KillChance = 1f;
-                int KillOne()
+                int KillOne(bool isElite = false)
                 {
-                    CharacterBody next = GameHost.SpawnEnemy(new Vector3(0f, 1f, 3f), false);
+                    CharacterBody next = GameHost.SpawnEnemy(new Vector3(0f, 1f, 3f), false, isElite);
                     GameHost.AimAt(next.corePosition);
                     int from = AkSoundEngine.Posted.Count;
                     ComboString();
@@ -60,8 +60,13 @@ namespace DeidaraMod.Tests
                 Assert.Equal(0, KillOne());
                 GameHost.Wait(Lines.ChatterGap);
                 Assert.Equal(1, KillOne());
+
+                // An elite kill speaks by its own chance.
+                Lines.KillChance = 0f; Lines.EliteKillChance = 1f;
+                GameHost.Wait(Lines.ChatterGap);
+                Assert.Equal(1, KillOne(true));
             }
-            finally { Lines.KillChance = kill; Tuning.PrimaryVoiceChance.Value = grunt; }
+            finally { Lines.KillChance = kill; Lines.EliteKillChance = elite; Tuning.PrimaryVoiceChance.Value = grunt; }
         }
 
         [Fact]
@@ -102,6 +107,13 @@ namespace DeidaraMod.Tests
             GameHost.Choose("Deidara", 0, "DeidaraVoice", 0);
             GameHost.Wait(0.3f);
             Assert.Equal("Play_Deidara_V_Select", AkSoundEngine.Posted.Last().eventName);
+            // A switch to another survivor stops the line and plays nothing.
+            uint line = AkSoundEngine.Posted.Last().id;
+            at = AkSoundEngine.Posted.Count;
+            GameHost.Choose("Commando");
+            GameHost.Wait(0.3f);
+            Assert.Contains(line, AkSoundEngine.Stopped);
+            Assert.Equal(at, AkSoundEngine.Posted.Count);
 
             foreach (var (voice, prefix) in new[] { (1u, "Play_Deidara_VE_"), (0u, "Play_Deidara_V_") })
             {

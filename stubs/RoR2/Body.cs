@@ -80,7 +80,7 @@ namespace RoR2
 
         public bool isSprinting { get => sprinting; set { if (sprinting != value) { sprinting = value; statsDirty = true; } } }
         public bool isBoss => master && master.isBoss;
-        public bool isElite => false;
+        public bool isElite { get; internal set; }
         public bool isFlying => !characterMotor || characterMotor.isFlying;
         public bool hasEffectiveAuthority => NetworkServer.active;
         public bool shouldAim => aimTimer > 0f;
@@ -333,7 +333,8 @@ namespace RoR2
             public void PushState(bool newState) { hasPressBeenClaimed &= newState; wasDown = down; down = newState; }
         }
 
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
+        // sprint is the game's sprint; rawSprintInput carries the sprint key itself.
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, rawSprintInput;
         public Vector3 moveVector;
         Vector3 aim = Vector3.forward;
         public Vector3 aimDirection { get => aim; set { if (value.sqrMagnitude > 1e-8f) aim = value.normalized; } }
@@ -360,8 +361,11 @@ namespace RoR2
             if (!ib) return;
             ib.skill1.PushState(H("primary")); ib.skill2.PushState(H("secondary"));
             ib.skill3.PushState(H("utility")); ib.skill4.PushState(H("special"));
-            ib.jump.PushState(H("jump")); ib.sprint.PushState(H("sprint"));
+            ib.jump.PushState(H("jump"));
             Vector3 mv = new Vector3(move.x, 0f, move.z);
+            // A key press starts the game's sprint; it goes on while the body moves, until something stops the body sprinting.
+            ib.rawSprintInput.PushState(H("sprint"));
+            ib.sprint.PushState((ib.rawSprintInput.justPressed || body.isSprinting) && mv.sqrMagnitude > 0.01f);
             ib.moveVector = mv.sqrMagnitude > 1f ? mv.normalized : mv;
             if (aimAt.HasValue) ib.aimDirection = aimAt.Value - ib.aimOrigin;
             var xb = body.GetComponent<ExtraInputBankTest>();

@@ -1,4 +1,4 @@
-// Stand-in for RoR2's content loading (content packs and their providers), the catalogs built from them, survivor defs, language tokens and the application load event.
+// Stand-in for RoR2's content loading (content packs and their providers), the catalogs built from them, survivor defs, skins, language tokens and the application load event.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -120,6 +120,12 @@ namespace RoR2
         public GameObject rootObject;
     }
 
+    // The skins a model offers.
+    public class ModelSkinController : MonoBehaviour
+    {
+        public SkinDef[] skins = new SkinDef[0];
+    }
+
     public static class ViewablesCatalog
     {
         public class Node
@@ -139,6 +145,14 @@ namespace RoR2
             return b ? b.bodyIndex : BodyIndex.None;
         }
         public static BodyIndex FindBodyIndex(string bodyName) { return (BodyIndex)Array.FindIndex(prefabs, p => p.name == bodyName); }
+
+        // A body's skins are those of its model's skin controller.
+        public static SkinDef[] GetBodySkins(BodyIndex i)
+        {
+            var prefab = GetBodyPrefab(i);
+            var skins = prefab ? prefab.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>() : null;
+            return skins ? skins.skins : new SkinDef[0];
+        }
 
         internal static void Set(List<GameObject> all)
         {
@@ -160,6 +174,13 @@ namespace RoR2
         }
     }
 
+    public static class MasterCatalog
+    {
+        static GameObject[] prefabs = new GameObject[0];
+        public static GameObject FindMasterPrefab(string name) { return Array.Find(prefabs, p => p.name == name); }
+        internal static void Set(List<GameObject> all) { prefabs = all.ToArray(); }
+    }
+
     public static class BuffCatalog
     {
         public static BuffDef[] buffDefs = new BuffDef[0];
@@ -170,16 +191,22 @@ namespace RoR2
     {
         internal static void Build(List<ContentPack> packs)
         {
-            var bodies = new List<GameObject>(); var survivors = new List<SurvivorDef>();
+            // The game's own survivor, Commando, and its body come first, as its own content pack would.
+            var commando = ScriptableObject.CreateInstance<SurvivorDef>();
+            commando.name = commando.cachedName = "Commando";
+            commando.bodyPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody");
+            commando.displayPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterDisplays/CommandoDisplay");
+            var bodies = new List<GameObject> { commando.bodyPrefab }; var survivors = new List<SurvivorDef> { commando }; var masters = new List<GameObject>();
             // The game's own buffs come first, as its own content pack would.
             var buffs = typeof(RoR2Content.Buffs).GetFields().Select(f => f.GetValue(null)).OfType<BuffDef>().ToList();
             foreach (var p in packs)
             {
-                bodies.AddRange(p.bodyPrefabs); survivors.AddRange(p.survivorDefs); buffs.AddRange(p.buffDefs);
+                bodies.AddRange(p.bodyPrefabs); survivors.AddRange(p.survivorDefs); masters.AddRange(p.masterPrefabs); buffs.AddRange(p.buffDefs);
                 foreach (var e in p.effectDefs) EffectCatalog.prefabs.Add(e.prefab);
             }
             BodyCatalog.Set(bodies);
             SurvivorCatalog.Set(survivors);
+            MasterCatalog.Set(masters);
             BuffCatalog.buffDefs = buffs.ToArray();
             for (int i = 0; i < buffs.Count; i++) buffs[i].buffIndex = (BuffIndex)i;
         }

@@ -150,7 +150,7 @@ namespace EntityStates
             var moveVector = ib.moveVector;
             jumpInputReceived = ib.jump.justPressed;
             Vector3 aimFlat = ib.aimDirection; aimFlat.y = 0f;
-            // Sprint runs while the button is held and the body moves.
+            // Sprint runs while the game's sprint is on and the body moves.
             body.isSprinting = ib.sprint.down && moveVector.sqrMagnitude > 0.01f;
             if (motor) motor.moveDirection = moveVector;
             var dir = characterDirection;

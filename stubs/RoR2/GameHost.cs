@@ -1,4 +1,4 @@
-// Stand-in for the game's own flow that the example and tests drive: content loading, lobby, survivor choice, a flat stage, spawning, input and status.
+// Stand-in for the game's own flow that the example and tests drive: content loading, lobby, survivor choice, a flat stage, spawning, input, key binding and status.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -51,11 +51,14 @@ namespace RoR2
             User.isLocalPlayer = true; User.localUser = Local; Local.currentNetworkUser = User;
         }
 
-        // Picks the survivor and skin; a skill slot (by skill name or family name) can be given a variant too.
+        // Picks the survivor and one of the skins its body offers; a skill slot (by skill name or family name) can be given a variant too.
         public static void Choose(string survivorName, int skin = 0, string slotName = null, uint variant = 0)
         {
-            Survivor = SurvivorCatalog.GetSurvivorDef(SurvivorCatalog.FindSurvivorIndex(survivorName));
-            var body = BodyCatalog.FindBodyIndex(Survivor.bodyPrefab);
+            var survivor = SurvivorCatalog.GetSurvivorDef(SurvivorCatalog.FindSurvivorIndex(survivorName));
+            if (!survivor) throw new ArgumentException("no survivor " + survivorName);
+            var body = BodyCatalog.FindBodyIndex(survivor.bodyPrefab);
+            if ((uint)skin >= BodyCatalog.GetBodySkins(body).Length) throw new ArgumentException(survivorName + " has no skin " + skin);
+            Survivor = survivor;
             User.bodyIndexPreference = body;
             var lm = Local.userProfile.loadout.bodyLoadoutManager;
             lm.SetSkinIndex(body, (uint)skin);
@@ -106,10 +109,22 @@ namespace RoR2
             return PlayerMaster.SpawnBody(at ?? Vector3.up, Quaternion.identity);
         }
 
-        public static CharacterBody SpawnEnemy(Vector3 at, bool champion)
+        public static CharacterBody SpawnEnemy(Vector3 at, bool champion, bool elite = false)
         {
             var prefab = LegacyResourcesAPI.Load<GameObject>(champion ? "Prefabs/CharacterBodies/TitanBody" : "Prefabs/CharacterBodies/LemurianBody");
-            return Master(prefab, TeamIndex.Monster).SpawnBody(at, Quaternion.identity);
+            var body = Master(prefab, TeamIndex.Monster).SpawnBody(at, Quaternion.identity);
+            body.isElite = elite;
+            return body;
+        }
+
+        // A master from the master catalog on the monster team, its body spawned at the point.
+        public static CharacterBody SpawnMaster(string masterName, Vector3 at)
+        {
+            var prefab = MasterCatalog.FindMasterPrefab(masterName);
+            if (!prefab) throw new ArgumentException("no master " + masterName);
+            var m = UnityEngine.Object.Instantiate(prefab).GetComponent<CharacterMaster>();
+            m.teamIndex = TeamIndex.Monster;
+            return m.SpawnBody(at, Quaternion.identity);
         }
 
         static CharacterMaster Master(GameObject bodyPrefab, TeamIndex team)
@@ -125,6 +140,15 @@ namespace RoR2
         public static void AimAt(Vector3 point) { Pc.aimAt = point; }
         public static void Wait(float seconds) { GameLoop.Step(seconds); }
 
+        // The controls menu: the action's key in the profile's keyboard map changes and the bindings-changed event is raised.
+        public static void Bind(int actionId, KeyCode key)
+        {
+            var map = Local.userProfile.keyboardMap;
+            map.DeleteElementMapsWithAction(actionId);
+            map.CreateElementMap(actionId, Rewired.Pole.Positive, key, Rewired.ModifierKeyFlags.None);
+            InputBindingDisplayController.onBindingsChanged?.Invoke();
+        }
+
         // A lethal hit with no attacker, through the health component.
         public static void Kill(CharacterBody body)
         {
@@ -139,13 +163,21 @@ namespace RoR2
             {
                 if (!b) continue;
                 var hc = b.healthComponent;
-                string line = b.name + " pos=" + V(b.transform.position) + " hp=" + (hc ? F(hc.combinedHealth) + "/" + F(hc.fullCombinedHealth) + (hc.alive ? "" : " dead") : "-");
+                string line = b.name + " team=" + (b.teamComponent ? b.teamComponent.teamIndex : TeamIndex.None) + " skin=" + b.skinIndex + " pos=" + V(b.transform.position) + " hp=" + (hc ? F(hc.combinedHealth) + "/" + F(hc.fullCombinedHealth) + (hc.alive ? "" : " dead") : "-");
                 var buffs = BuffCatalog.buffDefs.Where(d => b.GetBuffCount(d) > 0).Select(d => d.name + "x" + b.GetBuffCount(d));
                 line += " buffs=[" + string.Join(",", buffs) + "]";
                 line += " skills=[" + string.Join(",", b.GetComponents<GenericSkill>().Select(s => (s.skillDef ? s.skillDef.skillName : "-") + ":" + s.stock + "/" + s.maxStock + " cd" + F(s.cooldownRemaining))) + "]";
                 line += " states=[" + string.Join(",", b.GetComponents<EntityStateMachine>().Select(m => m.customName + ":" + (m.state != null ? m.state.GetType().Name : "-"))) + "]";
                 lines.Add(line);
             }
+            // What the HUD and other canvases show: active texts that hold something and enabled filled images.
+            var shown = new List<string>();
+            foreach (var canvas in UnityEngine.Object.FindObjectsOfType<Canvas>())
+            {
+                shown.AddRange(canvas.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.isActiveAndEnabled && t.text != "").Select(t => t.name + "=" + t.text));
+                shown.AddRange(canvas.GetComponentsInChildren<UnityEngine.UI.Image>().Where(i => i.isActiveAndEnabled && i.type == UnityEngine.UI.Image.Type.Filled).Select(i => i.name + "=" + F(i.fillAmount)));
+            }
+            lines.Add("hud " + string.Join(" ", shown));
             return lines;
         }
 

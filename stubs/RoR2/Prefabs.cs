@@ -87,6 +87,13 @@ namespace RoR2
             hb.healthComponent = hc; hb.isBullseye = true;
             group.hurtBoxes = new[] { hb };
             go.AddComponent<ModelLocator>().modelTransform = model.transform;
+            // A survivor's model offers its one default skin.
+            if (player)
+            {
+                var skin = ScriptableObject.CreateInstance<SkinDef>();
+                skin.name = "skin" + name.Replace("Body", "") + "Default";
+                model.AddComponent<ModelSkinController>().skins = new[] { skin };
+            }
             return go;
         }
 
