@@ -264,7 +264,7 @@ namespace DeidaraMod
         {
             best = default(RaycastHit);
             float dist = float.MaxValue;
-            int mask = LayerIndex.world.mask | (entities ? LayerIndex.entityPrecise.mask : 0);
+            int mask = LayerIndex.world.mask | (entities ? (int)LayerIndex.entityPrecise.mask : 0);
             // Shared buffer, no allocation per cast.
             int c = Physics.RaycastNonAlloc(ray, rayHits, range, mask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < c; i++)

@@ -102,7 +102,7 @@ namespace DeidaraMod
 
         private void Clear()
         {
-            foreach (var pc in pieces) if (pc.go) Destroy(pc.go);
+            foreach (var pc in pieces) { if (pc.go) Destroy(pc.go); if (pc.mesh) Destroy(pc.mesh); }
             pieces.Clear();
         }
 
@@ -123,7 +123,7 @@ namespace DeidaraMod
                 {
                     if (!smr.sharedMesh) continue;
                     mesh = new Mesh();
-                    smr.BakeMesh(mesh, true);
+                    smr.BakeMesh(mesh, false); // without scale: the piece below carries lossyScale
                     baked = true;
                     // An empty bake is dropped. Its mesh is null and baked is true, so the piece
                     // object below is destroyed too.

@@ -314,8 +314,9 @@ namespace DeidaraMod
             {
                 model = body.modelLocator.modelTransform;
                 // The original scale is saved so Restore can put it back, even if the effect is
-                // destroyed mid-squash.
+                // destroyed mid-squash. A crush still squashing the same model holds that scale.
                 modelScale = model.localScale;
+                foreach (var o in FindObjectsOfType<CrushFx>()) if (o != this && o.model == model && !o.restored) modelScale = o.modelScale;
                 foreach (var rend in model.GetComponentsInChildren<Renderer>())
                 {
                     if (!hasB) { bb = rend.bounds; hasB = true; }

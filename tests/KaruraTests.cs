@@ -57,5 +57,39 @@ namespace DeidaraMod.Tests
             }
             finally { Tuning.C4BossCapFraction.Value = cap; }
         }
+
+        [Fact]
+        public void ASecondCrushMidSquashStillRestoresTheModel()
+        {
+            Game.Stage();
+            CharacterBody imp = GameHost.SpawnEnemy(new Vector3(0f, 1.5f, 16f), false);
+            Transform model = imp.modelLocator.modelTransform;
+            Vector3 scale = model.localScale;
+            Fx.EmitRoot(ClayFx.Crush, imp.corePosition, 1.6f, imp.footPosition, 0f, imp.gameObject);
+            GameHost.Wait(0.1f);
+            Assert.True(model.localScale.x < scale.x);
+            Fx.EmitRoot(ClayFx.Crush, imp.corePosition, 1.6f, imp.footPosition, 0f, imp.gameObject);
+            GameHost.Wait(1.5f);
+            Assert.Equal(scale, model.localScale);
+        }
+
+        [Fact]
+        public void AMarkedScaledBodyDissolvesIntoACopyOfItsSize()
+        {
+            Game.Stage();
+            CharacterBody foe = GameHost.SpawnMaster("DeidaraMonsterMaster", new Vector3(0f, 1f, 16f));
+            GameHost.Wait(0.3f);
+            foe.modelLocator.modelTransform.localScale = Vector3.one * 2f;
+            var skins = foe.modelLocator.modelTransform.GetComponentsInChildren<SkinnedMeshRenderer>();
+            var bounds = skins.ToDictionary(r => "piece_" + r.name, r => r.bounds);
+            foe.AddBuff(Karura.Armed);
+            GameHost.Kill(foe);
+            GameHost.Wait(0.1f);
+            var pieces = Object.FindObjectsOfType<MeshRenderer>().Where(r => r.transform.parent && r.transform.parent.name == "DeidaraC4DustCopy").ToList();
+            Assert.NotEmpty(bounds);
+            Assert.Equal(bounds.Count, pieces.Count);
+            foreach (var piece in pieces)
+                Assert.True((piece.bounds.size - bounds[piece.name].size).magnitude + (piece.bounds.center - bounds[piece.name].center).magnitude < 0.01f, piece.name);
+        }
     }
 }

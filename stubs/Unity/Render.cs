@@ -110,7 +110,7 @@ namespace UnityEngine
         public void BakeMesh(Mesh mesh, bool useScale = false)
         {
             mesh.CopyFrom(m);
-            var inv = useScale ? transform.worldToLocalMatrix : Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+            var inv = useScale ? Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse : transform.worldToLocalMatrix;
             var v = Skin(m.vertices, true);
             var n = Skin(m.normals, false);
             for (int i = 0; i < v.Length; i++) v[i] = inv.MultiplyPoint3x4(v[i]);
