@@ -179,7 +179,8 @@ namespace DeidaraMod
             var v = h.healthComponent ? h.healthComponent.body : null;
             if (!v) { Place(p); return; }
             // Spread spiders around the body instead of stacking them on one spot.
-            if (kind == ClayKind.Spider && h.collider)
+            // ClosestPoint needs a primitive or convex collider; on any other the hit point stays.
+            if (kind == ClayKind.Spider && h.collider && !(h.collider is MeshCollider mc && !mc.convex))
             {
                 int stack = 0;
                 foreach (var o in All)

@@ -35,9 +35,11 @@ namespace DeidaraMod
 
         static EntityStateMachine Machine(CharacterBody b)
         {
-            // Cached per body. If the cached machine was destroyed, it is looked up again.
+            // Cached per body. If the cached machine was destroyed, it is looked up again; entries of
+            // destroyed bodies are dropped then.
             if (!machines.TryGetValue(b.gameObject, out var m) || !m)
             {
+                foreach (var dead in machines.Keys.Where(k => !k).ToList()) machines.Remove(dead);
                 machines[b.gameObject] = m = EntityStateMachine.FindByCustomName(b.gameObject, "Body");
             }
             return m;

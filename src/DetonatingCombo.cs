@@ -92,7 +92,7 @@ namespace DeidaraMod
             // Stage 0 at Scale 1 lands the hit at 0.22 s and lasts 0.52 s.
             duration = (spec.pre + spec.post) * Scale;
             enterFixed = Time.fixedTime;
-            click = new OneClick(chained);
+            click = new OneClick(chained ? click : null);
             grounded = characterMotor && characterMotor.isGrounded;
 
             if (characterDirection)
@@ -183,7 +183,7 @@ namespace DeidaraMod
                 {
                     lastEnd = Time.time;
                     nextStage = (stage + 1) % Hits;
-                    if (queued) outer.SetNextState(new DetonatingCombo { chained = true });
+                    if (queued) outer.SetNextState(new DetonatingCombo { chained = true, click = click });
                     else outer.SetNextStateToMain();
                 }
             }

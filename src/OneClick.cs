@@ -6,10 +6,9 @@ namespace DeidaraMod {
   /// </summary>
   public sealed class OneClick {
     /// <summary>
-    /// Static, so one hold's start time is shared by every queue; a chained queue keeps the time of
-    /// the hold that began under an earlier strike.
+    /// Kept per queue; a chained queue keeps the time of the hold that began under an earlier strike.
     /// </summary>
-    static float downSince;                     // when THIS hold first went down
+    float downSince;                            // when THIS hold first went down
     /// <summary>
     /// Starting as down means a button already held when the queue is made is not a new press; it
     /// counts as a hold from downSince.
@@ -17,8 +16,8 @@ namespace DeidaraMod {
     bool released, wasDown = true;
     // A hold shorter than this counts as a tap.
     public static float HoldMin = 0.22f;
-    // `chained` = the hold start carries over from the previous queue instead of restarting here.
-    public OneClick(bool chained) { if (!chained) downSince = Time.fixedTime; }
+    // `chained` = the previous queue, whose hold start carries over instead of restarting here.
+    public OneClick(OneClick chained) { downSince = chained != null ? chained.downSince : Time.fixedTime; }
     // True = a new tap arrived and should begin now, during this strike's recovery.
     public bool Queue(RoR2.InputBankTest.ButtonState b, bool pastBuffer) {
       // Any release during this strike makes every later press a tap that queues at once.
