@@ -351,7 +351,7 @@ namespace DeidaraMod
         {
             base.FixedUpdate();
             // The flag is set on every peer, but only the server spawns the snakes, once.
-            if (!dropped && base.fixedAge >= 0.08f)
+            if (!dropped && base.fixedAge >= Mathf.Min(0.08f, duration))
             {
                 dropped = true;
                 if (NetworkServer.active)

@@ -122,6 +122,18 @@ namespace DeidaraMod.Tests
         }
 
         [Fact]
+        public void AtHighAttackSpeedADropStillDropsItsSnakes()
+        {
+            CharacterBody body = Game.Stage();
+            body.baseAttackSpeed = 5f; body.RecalculateStats();
+            Game.Press("utility");
+            GameHost.Hold("jump", true); GameHost.Wait(1f); GameHost.Hold("jump", false);
+            Game.Press("primary");
+            GameHost.Wait(0.3f);
+            Assert.Equal(Tuning.SnakesPerDrop.Value, ClayCharge.All.Count(c => c.kind == ClayKind.Snake && c.ownerObj == body.gameObject));
+        }
+
+        [Fact]
         public void ASprintTapStartsTheBombingPassAndAHoldBlocksIt()
         {
             CharacterBody body = Game.Stage();
