@@ -208,7 +208,7 @@ namespace DeidaraMod
             // as the victim moves and animates. hurtIndex is what lets clients find the same
             // hurtbox again.
             local = h.transform.InverseTransformPoint(p);
-            pos = p;
+            pos = lastValid = p;
             state = ClayState.Attached;
             armedAt = Time.fixedTime;
             Dirty();

@@ -107,6 +107,24 @@ namespace DeidaraMod.Tests
         }
 
         [Fact]
+        public void ASnakeWhoseBiteKillsStaysWhereItBit()
+        {
+            CharacterBody body = Game.Stage();
+            CharacterBody enemy = GameHost.SpawnEnemy(new Vector3(0f, 0.1f, 5f), false);
+            enemy.healthComponent.health = 1f;
+            Game.Press("utility");
+            GameHost.Hold("jump", true); GameHost.Wait(0.6f); GameHost.Hold("jump", false);
+            GameHost.Wait(0.5f);
+            Game.Press("primary");
+            GameHost.Wait(3f);
+            Assert.False(enemy && enemy.healthComponent.alive);
+            var snakes = ClayCharge.All.Where(c => c.kind == ClayKind.Snake).ToList();
+            Assert.Equal(Tuning.SnakesPerDrop.Value, snakes.Count);
+            // The one that bit stays on the spot it bit, not back where it was dropped.
+            Assert.All(snakes, s => Assert.True(s.pos.y < 3f, s.state + " at " + s.pos));
+        }
+
+        [Fact]
         public void ADropAtTheLowestHoverBitesAnEnemyBelow()
         {
             CharacterBody body = Game.Stage();
