@@ -101,9 +101,9 @@ namespace DeidaraMod
         public static Vector3 Point(HurtBox h, Vector3 from)
         {
             var c = h ? h.collider : null;
-            // Without a collider the hurtbox position is used. With no hurtbox at all, from is
-            // used.
-            return c ? c.ClosestPoint(from) : (h ? h.transform.position : from);
+            // Without a collider, or with one ClosestPoint cannot use (a non-convex mesh), the
+            // hurtbox position is used. With no hurtbox at all, from is used.
+            return c && !(c is MeshCollider mc && !mc.convex) ? c.ClosestPoint(from) : (h ? h.transform.position : from);
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace DeidaraMod
                 var hurt = buffer[i].GetComponent<HurtBox>();
                 if (!Target(hurt, attacker)) continue;
 
-                Vector3 p = buffer[i].ClosestPoint(origin);
+                Vector3 p = Point(hurt, origin);
                 // Within 0.5 units of the origin, the sight check is skipped.
                 if (sight && (p - origin).sqrMagnitude > .25f && !Visible(origin, p)) continue;
 
