@@ -67,7 +67,7 @@ namespace DeidaraMod
         private float[] segR;
         private float snakePhase;
         private float gaitPh;
-        private float gaitAmp;
+        private float gaitWeight;
         // Procedural leg gait for the spider rig.
         public static float GaitAmp = 34f;
         public static float GaitLift = 40f;
@@ -498,11 +498,11 @@ namespace DeidaraMod
             {
                 var cp = Combat.Point(target, pos);
                 var delt = cp - pos;
-                // down estimates the time to fall to the target's height, clamped to 0.15..3 s.
+                // fallTime estimates the time to fall to the target's height, clamped to 0.15..3 s.
                 // Example: 9 m above at −12 m/s gives 0.75 s, so a 6 m horizontal gap asks for 8
                 // m/s.
-                float down = Mathf.Clamp((pos.y - cp.y) / Mathf.Max(6f, -vel.y), 0.15f, 3f);
-                var hv = new Vector3(delt.x, 0, delt.z) / down;
+                float fallTime = Mathf.Clamp((pos.y - cp.y) / Mathf.Max(6f, -vel.y), 0.15f, 3f);
+                var hv = new Vector3(delt.x, 0, delt.z) / fallTime;
                 if (hv.magnitude > 30f) hv *= 30f / hv.magnitude;
                 // The horizontal velocity turns toward the wanted one at 34 m/s², capped at 30
                 // m/s.
@@ -586,9 +586,9 @@ namespace DeidaraMod
                     if (o.target.healthComponent == h.healthComponent && o.state == ClayState.Moving) crowd++;
                 }
                 var body = h.healthComponent ? h.healthComponent.body : null;
-                float hitArea = body ? Mathf.Clamp(body.radius, 0.5f, 6f) : 1f;
+                float bodyRadius = body ? Mathf.Clamp(body.radius, 0.5f, 6f) : 1f;
                 // a crowd raises the cost of piling on, less so on large bodies
-                float score = miss + crowd * 6f / hitArea;
+                float score = miss + crowd * 6f / bodyRadius;
                 if (score < bestScore) { bestScore = score; best = h; }
             }
             return best;
@@ -753,19 +753,19 @@ namespace DeidaraMod
         private void BuildVisual()
         {
             string source = kind == ClayKind.Bird ? "Bird" : kind == ClayKind.Beetle ? "Spider2" : kind == ClayKind.Snake ? "Snake" : "Spider";
-            float target = kind == ClayKind.Bird ? 2.3f : kind == ClayKind.Beetle ? 2.6f : kind == ClayKind.Snake ? 1.5f : 3.2f;
+            float scale = kind == ClayKind.Bird ? 2.3f : kind == ClayKind.Beetle ? 2.6f : kind == ClayKind.Snake ? 1.5f : 3.2f;
             if (kind == ClayKind.Snake)
             {
                 var root = new GameObject("DeidaraClaySnake");
                 root.transform.SetParent(transform, false);
                 visual = root.transform;
                 BuildSnake(root);
-                var tk0 = Fx.Quad(transform, ClayFx.TellMat, "DeidaraClayTell");
-                tk0.transform.localScale = Vector3.one * 0.45f;
-                tellQ = tk0.transform; tellR = tk0.GetComponent<Renderer>();
+                var snakeQuad = Fx.Quad(transform, ClayFx.TellMat, "DeidaraClayTell");
+                snakeQuad.transform.localScale = Vector3.one * 0.45f;
+                tellQ = snakeQuad.transform; tellR = snakeQuad.GetComponent<Renderer>();
                 return;
             }
-            var rig = Rigs.Creature(source, transform, target);
+            var rig = Rigs.Creature(source, transform, scale);
             if (!rig) return;
             anim = rig.GetComponent<Animation>();
             visual = rig.transform;
@@ -779,9 +779,9 @@ namespace DeidaraMod
                 // Only the first clip is set to loop and played.
                 foreach (AnimationState s in anim) { s.wrapMode = WrapMode.Loop; s.speed = kind == ClayKind.Bird ? 1.6f : 2.2f; anim.Play(s.name); break; }
             }
-            var tk = Fx.Quad(transform, ClayFx.TellMat, "DeidaraClayTell");
-            tk.transform.localScale = Vector3.one * 0.45f;
-            tellQ = tk.transform; tellR = tk.GetComponent<Renderer>();
+            var quad = Fx.Quad(transform, ClayFx.TellMat, "DeidaraClayTell");
+            quad.transform.localScale = Vector3.one * 0.45f;
+            tellQ = quad.transform; tellR = quad.GetComponent<Renderer>();
         }
 
         private static Mesh Sphere()
@@ -892,13 +892,13 @@ namespace DeidaraMod
             // The baked clip is stopped and disabled; otherwise it would overwrite the leg
             // rotations set each frame.
             if (anim) { anim.Stop(); anim.enabled = false; }
-            var ids = new List<Transform>();
+            var legs = new List<Transform>();
             var names = new[] { "l_upperarm01", "r_upperarm02", "l_upperarm03", "r_upperarm04", "r_upperarm01", "l_upperarm02", "r_upperarm03", "l_upperarm04" };
             var all = rig.GetComponentsInChildren<Transform>(true);
             foreach (var want in names)
                 foreach (var t in all)
-                    if (t.name.EndsWith(want)) { ids.Add(t); break; }
-            legU = ids.ToArray();
+                    if (t.name.EndsWith(want)) { legs.Add(t); break; }
+            legU = legs.ToArray();
             int n = legU.Length;
             legBase = new Quaternion[n];
             legUp = new Vector3[n];
@@ -935,7 +935,7 @@ namespace DeidaraMod
             // over 0.9 m gives 3.33 Hz. An attached spider idles at 1.6 Hz.
             float rate = attached ? 1.6f : Mathf.Min(GaitMaxHz, speed / GaitStride);
             float wantA = attached ? 0.5f : (speed > 0.3f ? 1f : 0f);
-            gaitAmp = Mathf.MoveTowards(gaitAmp, wantA, dt * 5f);
+            gaitWeight = Mathf.MoveTowards(gaitWeight, wantA, dt * 5f);
             // The phase keeps at least 1.2 Hz, so fading legs still move while the amplitude winds
             // down.
             gaitPh += dt * Mathf.PI * 2f * Mathf.Max(rate, 1.2f);
@@ -944,9 +944,9 @@ namespace DeidaraMod
                 var b = legU[i];
                 if (!b) continue;
                 float p = gaitPh + legPhase[i];
-                float swing = legSign[i] * GaitAmp * gaitAmp * Mathf.Sin(p);
+                float swing = legSign[i] * GaitAmp * gaitWeight * Mathf.Sin(p);
                 // Legs lift only during the half of the cycle where the cosine is positive.
-                float lift = GaitLift * gaitAmp * Mathf.Max(0f, Mathf.Cos(p));
+                float lift = GaitLift * gaitWeight * Mathf.Max(0f, Mathf.Cos(p));
                 b.localRotation = Quaternion.AngleAxis(swing, legUp[i]) * Quaternion.AngleAxis(-lift, legLift[i]) * legBase[i];
             }
         }
@@ -981,10 +981,10 @@ namespace DeidaraMod
                 var rnd = Random.onUnitSphere; rnd.y = Mathf.Clamp(rnd.y, 0.1f, 0.7f);
                 crawlGoal = hb.transform.InverseTransformDirection(rnd.normalized);
             }
-            float maxHold = Mathf.Max(0.3f, b.extents.magnitude);
+            float hullSize = Mathf.Max(0.3f, b.extents.magnitude);
             // Larger hulls turn the slide slower. Example: half-extents of length 3 give 0.15
             // rad/s.
-            crawlDir = Vector3.RotateTowards(crawlDir, crawlGoal, Time.deltaTime * 0.45f / maxHold, 0f);
+            crawlDir = Vector3.RotateTowards(crawlDir, crawlGoal, Time.deltaTime * 0.45f / hullSize, 0f);
             var wdir = hb.transform.TransformDirection(crawlDir).normalized;
             return col.ClosestPoint(center + wdir * R);
         }
@@ -999,7 +999,7 @@ namespace DeidaraMod
                 var hb = Box();
                 if (hb && kind != ClayKind.Snake)
                 {
-                    var line = hb.transform.TransformPoint(local);
+                    var surfacePoint = hb.transform.TransformPoint(local);
                     Vector3 outward = local.sqrMagnitude > 1e-6f ? local.normalized : Vector3.up;
                     Vector3 stand = hb.transform.TransformDirection(outward).normalized;
                     // never upside down
@@ -1007,14 +1007,14 @@ namespace DeidaraMod
                     stand = stand.normalized;
                     if (kind == ClayKind.Spider)
                     {
-                        line = CrawlPoint(hb, line);
-                        var inward = line -
+                        surfacePoint = CrawlPoint(hb, surfacePoint);
+                        var fromCenter = surfacePoint -
                             (hb.collider ? hb.collider.bounds.center : hb.transform.position);
-                        if (inward.sqrMagnitude > 1e-6f)
+                        if (fromCenter.sqrMagnitude > 1e-6f)
                         {
-                            inward.Normalize();
-                            inward.y = Mathf.Max(inward.y, 0.35f);
-                            stand = inward.normalized;
+                            fromCenter.Normalize();
+                            fromCenter.y = Mathf.Max(fromCenter.y, 0.35f);
+                            stand = fromCenter.normalized;
                         }
                     }
                     var fwd = Vector3.ProjectOnPlane(hb.transform.up, stand);
@@ -1023,12 +1023,12 @@ namespace DeidaraMod
                     var side = Vector3.Cross(stand, fwd);
                     float wob = Time.time + phase;
                     // small idle wobble on the surface
-                    line += (fwd * Mathf.Sin(wob * 1.1f) + side * Mathf.Sin(wob * 0.8f + 1.3f)) * 0.035f;
+                    surfacePoint += (fwd * Mathf.Sin(wob * 1.1f) + side * Mathf.Sin(wob * 0.8f + 1.3f)) * 0.035f;
                     Quaternion sr = Quaternion.LookRotation(Quaternion.AngleAxis(Mathf.Sin(wob * 0.9f) * 25f, stand) * fwd, stand);
                     if (!attInit) { attInit = true; attFrom = transform.position; attT0 = Time.time; attRot = transform.rotation; }
                     // Smoothstep over 0.3 s from wherever the charge was drawn when it attached.
                     float k = Mathf.Clamp01((Time.time - attT0) / 0.3f); k = k * k * (3f - 2f * k);
-                    wp = Vector3.Lerp(attFrom, line, k);
+                    wp = Vector3.Lerp(attFrom, surfacePoint, k);
                     attRot = Quaternion.Slerp(attRot, sr, 1f - Mathf.Exp(-Time.deltaTime * 12f));
                     wrot = attRot;
                 }
@@ -1103,7 +1103,7 @@ namespace DeidaraMod
             else if (kind == ClayKind.Spider && legU != null)
             {
                 // Once placed, the legs keep stepping until the amplitude reaches zero.
-                if (state != ClayState.Placed || gaitAmp > 0f)   // let the strides wind down once landed
+                if (state != ClayState.Placed || gaitWeight > 0f)   // let the strides wind down once landed
                     StepGait(state == ClayState.Moving ? new Vector2(vel.x, vel.z).magnitude : 0f,
                              state == ClayState.Attached);
             }
