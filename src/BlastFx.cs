@@ -45,23 +45,23 @@ public sealed class BlastFx : FxBase
         r = Mathf.Max(1.5f, data.scale);
         if (kind == 0 && data.genericFloat > .5f) kind = 1;
         Vector3 at = data.origin;
-        float gate = ClayFx.Seed(at);                    // stable per blast
+        float seed = ClayFx.Seed(at);                    // stable per blast
         int cluster = ClayFx.NoteBlast();                 // how many just landed together
         // Four blasts landing together each get half the light.
         mul = 1f / Mathf.Sqrt(cluster);                  // concurrent blasts share the light
-        float jag = .9f + .2f * gate;                    // each blast differs a little
+        float jag = .9f + .2f * seed;                    // each blast differs a little
         // A tight fragment cluster is one event to the eye: shrink its parts a little.
         float crowd = Mathf.Lerp(1f, .85f, Mathf.Clamp01((cluster - 1) / 6f));
-        Camera above = Fx.Cam();
-        // Farther blasts draw larger: at 44 units near is 2, clamped to 1–2.2; grow is its root.
-        float near = above ? Mathf.Clamp(Vector3.Distance(above.transform.position, at) / 22f, 1f, 2.2f) : 1f;
-        jag *= near;
-        float grow = Mathf.Sqrt(near);
+        Camera cam = Fx.Cam();
+        // Farther blasts draw larger: at 44 units distScale is 2, clamped to 1–2.2; grow is its root.
+        float distScale = cam ? Mathf.Clamp(Vector3.Distance(cam.transform.position, at) / 22f, 1f, 2.2f) : 1f;
+        jag *= distScale;
+        float grow = Mathf.Sqrt(distScale);
         if (kind == 1)
         {
-            float far = above ? Mathf.Clamp(Vector3.Distance(above.transform.position, at) / 16f, 1f, 2.6f) : 1f;
-            // kind 1 swaps the near factor for its own far factor.
-            jag = jag / near * far * 1.35f; grow = Mathf.Sqrt(far);
+            float far = cam ? Mathf.Clamp(Vector3.Distance(cam.transform.position, at) / 16f, 1f, 2.6f) : 1f;
+            // kind 1 swaps distScale for its own far factor.
+            jag = jag / distScale * far * 1.35f; grow = Mathf.Sqrt(far);
             mul *= 1.6f;
             Fx.One(ClayFx.Core, at, Vector3.zero, r * 1.7f * jag, .2f, 0f);
             for (int i = 0; i < 14; i++)
@@ -176,9 +176,9 @@ public sealed class BlastFx : FxBase
         {
             GameObject scorch = Fx.Quad(null, ClayFx.ScorchMat, "DeidaraScorch");
             scorch.transform.position = hit.point + hit.normal * .06f;
-            // gate, not Random, sets the spin and size, so both are stable per blast.
-            scorch.transform.rotation = Quaternion.LookRotation(-hit.normal) * Quaternion.Euler(0f, 0f, gate * 360f);
-            scorch.transform.localScale = Vector3.one * r * (1.1f + .4f * gate);
+            // seed, not Random, sets the spin and size, so both are stable per blast.
+            scorch.transform.rotation = Quaternion.LookRotation(-hit.normal) * Quaternion.Euler(0f, 0f, seed * 360f);
+            scorch.transform.localScale = Vector3.one * r * (1.1f + .4f * seed);
             scorch.AddComponent<ScorchFade>();
             ParticleSystem dust = ClayFx.Dust;
             for (int i = 0; i < 10; i++)

@@ -16,7 +16,7 @@ namespace DeidaraMod
         /// Fixed size unit for the flash, shell, cap and column, so they never scale with R. R only
         /// sets the light range, the shake radius and the dust ring's reach.
         /// </summary>
-        const float RoW = 34f;
+        const float SizeUnit = 34f;
 
         float delay, R;
         Vector3 at;
@@ -105,12 +105,12 @@ namespace DeidaraMod
 
                 // White-hot core everywhere at once
                 for (int i = 0; i < 6; i++)
-                    Fx.One(ClayFx.Core, at + Vector3.up * RoW * 0.15f + UnityEngine.Random.insideUnitSphere * RoW * 0.08f,
-                        Vector3.zero, RoW * UnityEngine.Random.Range(.6f, .8f), UnityEngine.Random.Range(.16f, .26f));
+                    Fx.One(ClayFx.Core, at + Vector3.up * SizeUnit * 0.15f + UnityEngine.Random.insideUnitSphere * SizeUnit * 0.08f,
+                        Vector3.zero, SizeUnit * UnityEngine.Random.Range(.6f, .8f), UnityEngine.Random.Range(.16f, .26f));
                 for (int i = 0; i < 8; i++)
-                    Fx.One(ClayFx.Fire, at + Vector3.up * RoW * 0.18f + UnityEngine.Random.insideUnitSphere * RoW * 0.12f,
-                        UnityEngine.Random.insideUnitSphere * RoW * 0.2f,
-                        RoW * UnityEngine.Random.Range(.7f, .9f), UnityEngine.Random.Range(.35f, .5f), 20f);
+                    Fx.One(ClayFx.Fire, at + Vector3.up * SizeUnit * 0.18f + UnityEngine.Random.insideUnitSphere * SizeUnit * 0.12f,
+                        UnityEngine.Random.insideUnitSphere * SizeUnit * 0.2f,
+                        SizeUnit * UnityEngine.Random.Range(.7f, .9f), UnityEngine.Random.Range(.35f, .5f), 20f);
                 // Dense dust shell thrown up and out from the ground
                 for (int i = 0; i < 70; i++)
                 {
@@ -118,8 +118,8 @@ namespace DeidaraMod
                     // A positive, boosted y before normalising throws the whole shell up and out,
                     // never into the floor.
                     d.y = Mathf.Abs(d.y) * 1.1f + 0.1f; d.Normalize();
-                    Fx.One(ClayFx.Ball, at + d * RoW * 0.1f + Vector3.up * 2f, d * RoW * UnityEngine.Random.Range(.6f, 1.2f) + Vector3.up * RoW * 0.15f,
-                        RoW * UnityEngine.Random.Range(.36f, .5f), UnityEngine.Random.Range(1.8f, 2.6f), 20f);
+                    Fx.One(ClayFx.Ball, at + d * SizeUnit * 0.1f + Vector3.up * 2f, d * SizeUnit * UnityEngine.Random.Range(.6f, 1.2f) + Vector3.up * SizeUnit * 0.15f,
+                        SizeUnit * UnityEngine.Random.Range(.36f, .5f), UnityEngine.Random.Range(1.8f, 2.6f), 20f);
                 }
                 // Ground shockwave (dust lifted off the floor)
                 for (int i = 0; i < 60; i++)
@@ -151,9 +151,9 @@ namespace DeidaraMod
                     {
                         Vector3 d = UnityEngine.Random.onUnitSphere;
                         d.y = Mathf.Abs(d.y) * 0.8f + 0.2f;
-                        Fx.One(ClayFx.Smoke, at + d * RoW * 0.35f + Vector3.up * RoW * 0.1f,
-                            d * RoW * 0.25f + Vector3.up * RoW * 0.12f,
-                            RoW * UnityEngine.Random.Range(.4f, .55f), UnityEngine.Random.Range(3.4f, 4.6f), 10f);
+                        Fx.One(ClayFx.Smoke, at + d * SizeUnit * 0.35f + Vector3.up * SizeUnit * 0.1f,
+                            d * SizeUnit * 0.25f + Vector3.up * SizeUnit * 0.12f,
+                            SizeUnit * UnityEngine.Random.Range(.4f, .55f), UnityEngine.Random.Range(3.4f, 4.6f), 10f);
                     }
                 }
 
@@ -164,7 +164,7 @@ namespace DeidaraMod
                     // The column emits every 0.025 s while dense and every 0.07 s afterwards.
                     nextStem = Time.time + (dense ? 0.025f : 0.07f);
                     // Column height grows fast, then levels off at 2.8s.
-                    float colTop = RoW * (0.35f + 1.85f * Mathf.Sqrt(Mathf.Clamp01(t / 2.8f)));
+                    float colTop = SizeUnit * (0.35f + 1.85f * Mathf.Sqrt(Mathf.Clamp01(t / 2.8f)));
                     // Column puffs, slightly wider toward the top
                     for (int s = 0; s < (dense ? 4 : 2); s++)
                     {
@@ -173,10 +173,10 @@ namespace DeidaraMod
                         float up = colTop * Mathf.Sqrt(UnityEngine.Random.value);
                         // The radius widens from 0.13 * 34 ≈ 4.4 at the base to 0.2 * 34 = 6.8 at
                         // the top.
-                        Vector2 rim = UnityEngine.Random.insideUnitCircle * RoW * (0.13f + 0.07f * up / colTop);
+                        Vector2 rim = UnityEngine.Random.insideUnitCircle * SizeUnit * (0.13f + 0.07f * up / colTop);
                         Fx.One(ClayFx.Column, at + new Vector3(rim.x, 4.08f + up, rim.y),
-                            Vector3.up * RoW * UnityEngine.Random.Range(0.1f, 0.18f),
-                            RoW * UnityEngine.Random.Range(0.3f, 0.42f),
+                            Vector3.up * SizeUnit * UnityEngine.Random.Range(0.1f, 0.18f),
+                            SizeUnit * UnityEngine.Random.Range(0.3f, 0.42f),
                             UnityEngine.Random.Range(4.6f, 6.0f), 8f);
                     }
                     // Cap spreads outward from the top of the column.
@@ -188,9 +188,9 @@ namespace DeidaraMod
                             // The cap uses the same 4.08 lift as the column puffs, so it sits on
                             // the column's top.
                             Fx.One(ClayFx.Cap,
-                                at + Vector3.up * (colTop + 4.08f) + new Vector3(rim.x, 0, rim.y) * RoW * 0.5f,
-                                new Vector3(rim.x, 0.05f, rim.y) * RoW * 0.22f + Vector3.up * RoW * 0.06f,
-                                RoW * UnityEngine.Random.Range(0.5f, 0.75f),
+                                at + Vector3.up * (colTop + 4.08f) + new Vector3(rim.x, 0, rim.y) * SizeUnit * 0.5f,
+                                new Vector3(rim.x, 0.05f, rim.y) * SizeUnit * 0.22f + Vector3.up * SizeUnit * 0.06f,
+                                SizeUnit * UnityEngine.Random.Range(0.5f, 0.75f),
                                 UnityEngine.Random.Range(4.5f, 6.0f), 6f);
                         }
                     }
@@ -202,12 +202,12 @@ namespace DeidaraMod
                     nextDust = Time.time + 0.02f;
                     int n = 34;
                     // The ring radius grows from 10 to R. With R = 40 and ct = 0.5, it is 25.
-                    float cb = 10f + (R - 10f) * ct;
+                    float ringRadius = 10f + (R - 10f) * ct;
                     for (int i = 0; i < n; i++)
                     {
-                        float ang2 = UnityEngine.Random.value * Mathf.PI * 2f;
-                        Vector3 dir = new Vector3(Mathf.Cos(ang2), 0f, Mathf.Sin(ang2));
-                        Vector3 p = at + dir * cb;
+                        float ang = UnityEngine.Random.value * Mathf.PI * 2f;
+                        Vector3 dir = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
+                        Vector3 p = at + dir * ringRadius;
                         // Each puff snaps to ground within 20 units above or below the ring point.
                         // Without a hit it stays at blast height.
                         if (Physics.Raycast(p + Vector3.up * 20f, Vector3.down, out var h, 40f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))

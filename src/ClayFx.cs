@@ -93,8 +93,8 @@ namespace DeidaraMod
                     if (ps && !ps.GetComponent<NearFade>()) { ps.gameObject.AddComponent<NearFade>(); }
                 }
                 // These assignments only trigger the lazy getters; the values are unused.
-                var mats = TellMat; mats = TrailMat; mats = ScorchMat;
-                var puff = Puff; puff = Scorch;
+                var mat = TellMat; mat = TrailMat; mat = ScorchMat;
+                var tex = Puff; tex = Scorch;
                 // One motionless shard, which builds the chunk mesh and material.
                 Fragments(p, 1, 0f, 0.1f);
                 ShockRing.Spawn(p, 0.1f, false, 0.01f);
@@ -470,10 +470,10 @@ namespace DeidaraMod
             }
             // Each triangle gets its own three vertices, so RecalculateNormals gives flat faces
             // instead of smoothing across shared corners.
-            for (var i2 = 0; i2 < faces.Length; i2 += 3) {
+            for (var i = 0; i < faces.Length; i += 3) {
                 var b = verts.Count;
                 for (var k = 0; k < 3; k++) {
-                    verts.Add(vs[faces[i2 + k]]);
+                    verts.Add(vs[faces[i + k]]);
                     uvs.Add(new Vector2((float)rnd.NextDouble(), (float)rnd.NextDouble()));
                 }
                 tris.Add(b);
@@ -514,11 +514,11 @@ namespace DeidaraMod
             m.gravityModifier = -0.01f;
             m.startColor = Fx.Enc(new Color(0.93f, 0.92f, 0.88f, 0.16f));
             // particle count and rate scale with the radius (1x..2x)
-            var _diam = Mathf.Clamp(radius / 13f, 1f, 2f);
+            var density = Mathf.Clamp(radius / 13f, 1f, 2f);
             // Overrides the 220 set above.
-            m.maxParticles = (int)(220f * _diam);
+            m.maxParticles = (int)(220f * density);
             var emission = ps.emission;
-            emission.rateOverTime = 26f * _diam;
+            emission.rateOverTime = 26f * density;
             var sh = ps.shape;
             sh.shapeType = ParticleSystemShapeType.Hemisphere;
             sh.radius = radius * 0.8f;
@@ -538,7 +538,7 @@ namespace DeidaraMod
             var pr = go.GetComponent<ParticleSystemRenderer>();
             pr.sharedMaterial = Fx.Soft3D(Fx.AlphaTex(Puff), 0.4f, -1, true);
             pr.shadowCastingMode = ShadowCastingMode.Off;
-            ps.Emit((int)(60f * _diam));
+            ps.Emit((int)(60f * density));
             ps.Play();
             // Absolute time. Emission ends `seconds` from now, but puffs already alive still run
             // out their 2.6 to 3.6 s lifetime.

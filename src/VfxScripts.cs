@@ -225,10 +225,10 @@ namespace DeidaraMod
         public static void Attach(GameObject group, int skin, Transform[] extra,
                                   Transform root, Transform[] rig)
         {
-            Transform Find(string fin) {
+            Transform Find(string bone) {
                 // The name must equal the prefix plus the bone name exactly. The first match wins,
                 // and no match means that collider is left out.
-                foreach (var t in rig) if (t.name == "ddr00t0 " + fin) return t;
+                foreach (var t in rig) if (t.name == "ddr00t0 " + bone) return t;
                 return null;
             }
             var h = group.AddComponent<HairChain>();
@@ -315,9 +315,9 @@ namespace DeidaraMod
             if (!On) { if (posed) Rest(); init = false; return; }
             var sw = System.Diagnostics.Stopwatch.StartNew();
             CountActive++;
-            // Rest() puts every bone back to restRot before anything is read. The bend at 331 is
+            // Rest() puts every bone back to restRot before anything is read. The bend below is
             // multiplied onto the current world rotation, so without this it would stack on top of
-            // last frame's bend and the rest directions read at 299 and 310 would already be bent.
+            // last frame's bend and the rest directions read in both loops would already be bent.
             Rest();                           // rewind animated twist before we read
 
             int n = bones.Length;
@@ -521,9 +521,9 @@ namespace DeidaraMod
 
             // The reticle ring shows only while charging below full. The icon ring takes over once
             // full.
-            bool full = show && f < 1f;
-            cross.enabled = crossBack.enabled = full;
-            if (full) cross.fillAmount = f;
+            bool filling = show && f < 1f;
+            cross.enabled = crossBack.enabled = filling;
+            if (filling) cross.fillAmount = f;
 
             if (mine) {
                 // The icon is looked up again when it is gone or now targets a different skill.
