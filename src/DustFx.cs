@@ -46,8 +46,8 @@ namespace DeidaraMod
             crush = data.genericFloat > 0.5f;
             delay = crush ? Disintegrate.CrushDelay : 0f;
             var rootGo = data.rootObject;
-            var mb = rootGo ? rootGo.GetComponent<CharacterBody>() : null;
-            model = mb && mb.modelLocator ? mb.modelLocator.modelTransform : null;
+            var body = rootGo ? rootGo.GetComponent<CharacterBody>() : null;
+            model = body && body.modelLocator ? body.modelLocator.modelTransform : null;
             // Budget before baking: once the live cap is reached the cheap fallback runs instead.
             Disintegrate.Started++;
             try { if (model && model.gameObject.activeInHierarchy && Disintegrate.Live < Disintegrate.MaxLive) BakeAll(); }
@@ -253,14 +253,14 @@ namespace DeidaraMod
             // A new seed for each dissolve, so two bodies never burn alike.
             int seed = UnityEngine.Random.Range(0, 100000);
             // 2. keys
-            var tmp = new List<float>();
+            var allKeys = new List<float>();
             foreach (var pc in pieces)
             {
                 if (pc.whole)
                 {
                     var c = pc.go.GetComponent<Renderer>().bounds.center;
                     pc.wholeKey = Key(c, h, big, small, seed);
-                    tmp.Add(pc.wholeKey);
+                    allKeys.Add(pc.wholeKey);
                 }
                 else for (int s = 0; s < pc.idx.Length; s++)
                     {
@@ -270,7 +270,7 @@ namespace DeidaraMod
                         for (int i = 0; i < cent.Length; i++)
                         {
                             key[i] = Key(cent[i], h, big, small, seed);
-                            tmp.Add(key[i]);
+                            allKeys.Add(key[i]);
                         }
                         pc.key[s] = key;
                     }
@@ -278,12 +278,12 @@ namespace DeidaraMod
             // 3. keys flattened through their CDF (512 bins), so equal threshold steps remove equal amounts
             var bins = new int[513];
             // Keys in 0..1 map to bins 0..512; only a key of exactly 1 lands in bin 512.
-            foreach (float k in tmp) bins[Mathf.Clamp((int)(k * 512f), 0, 512)]++;
+            foreach (float k in allKeys) bins[Mathf.Clamp((int)(k * 512f), 0, 512)]++;
             var cdf = new float[513];
             int acc = 0;
             // cdf[i] is the share of all keys in bins 0..i. The Max avoids dividing by zero when
             // there are no keys.
-            for (int i = 0; i <= 512; i++) { acc += bins[i]; cdf[i] = (float)acc / Mathf.Max(1, tmp.Count); }
+            for (int i = 0; i <= 512; i++) { acc += bins[i]; cdf[i] = (float)acc / Mathf.Max(1, allKeys.Count); }
             foreach (var pc in pieces)
             {
                 if (pc.whole) { pc.wholeKey = cdf[Mathf.Clamp((int)(pc.wholeKey * 512f), 0, 512)]; continue; }
@@ -443,9 +443,8 @@ namespace DeidaraMod
                         else { int j = UnityEngine.Random.Range(0, seen); if (j < pts.Count) pts[j] = pc.cent[s][i]; }
                     }
                     pc.cut[s] = c;
-                    int start = key.Length - c;
                     // Draws only the uncut tail, from triangle c to the end.
-                    pc.mesh.SetIndices(pc.idx[s], c * 3, start * 3, MeshTopology.Triangles, s, false, 0);
+                    pc.mesh.SetIndices(pc.idx[s], c * 3, (key.Length - c) * 3, MeshTopology.Triangles, s, false, 0);
                 }
             }
             lastFrac = frac;

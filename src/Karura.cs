@@ -18,7 +18,7 @@ namespace DeidaraMod
         // marked victim → the owner whose cloud armed them; a later cloud of the same owner takes over.
         static readonly Dictionary<RoR2.HealthComponent, GameObject> markedBy = new();
         // inflate bake: grid-smoothed normals × blend shape (len = 12% of native height, cached per mesh)
-        // + a uniform swell from msg 0.25.
+        // + a uniform swell from swellT 0.25.
         public static GameObject Prefab;
         public static BuffDef Armed;
         public static float InflateFrac = 0.12f, SwellUniform = 0.10f;
@@ -75,7 +75,7 @@ namespace DeidaraMod
             if (!owner || !Armed) return 0; int n = 0;
             foreach (var c in CharacterBody.readOnlyInstancesList)
                 if (c && c.HasBuff(Armed) && c.healthComponent && c.healthComponent.alive
-                    && (!NetworkServer.active || (markedBy.TryGetValue(c.healthComponent, out var ko) && ko == owner.gameObject)))
+                    && (!NetworkServer.active || (markedBy.TryGetValue(c.healthComponent, out var markOwner) && markOwner == owner.gameObject)))
                     n++;
             return n;
         }
@@ -303,10 +303,10 @@ namespace DeidaraMod
                 }
                 // 3×3×3 neighbourhood sums, cached per cell
                 var blur = new Dictionary<Vector3Int, Vector3>();
-                Vector3 Blur(Vector3Int k) { if (blur.TryGetValue(k, out var b9)) return b9; b9 = Vector3.zero;
+                Vector3 Blur(Vector3Int k) { if (blur.TryGetValue(k, out var sum)) return sum; sum = Vector3.zero;
                     for (int x = -1; x <= 1; x++) for (int y = -1; y <= 1; y++) for (int z = -1; z <= 1; z++)
-                        if (grid.TryGetValue(new Vector3Int(k.x + x, k.y + y, k.z + z), out var nn)) b9 += nn;
-                    return blur[k] = b9; }
+                        if (grid.TryGetValue(new Vector3Int(k.x + x, k.y + y, k.z + z), out var neighbour)) sum += neighbour;
+                    return blur[k] = sum; }
 
                 // trilinear read of the blurred field per vertex, falling back to the vertex's own normal
                 float len = InflateFrac * rigHeight;
@@ -388,10 +388,10 @@ namespace DeidaraMod
                 float f1 = Mathf.Clamp01((age - travel) / GrowTime);
                 // Cubic ease-out: halfway through growth the statue is 87.5% grown.
                 float grow = 1f - (1f - f1) * (1f - f1) * (1f - f1);                    // ease-out over GrowTime
-                float msg = Mathf.Clamp01((age - travel - GrowTime) / SwellTime);       // inflate window
-                float s2 = Mathf.Clamp01(msg / 0.25f);                                 // first 25%: slight growth
-                // Example: msg 0.625 gives 0.5 before the power, about 0.22 after.
-                float fat = Mathf.Pow(Mathf.Clamp01((msg - 0.25f) / 0.75f), 2.2f);     // 25-100% normal inflation
+                float swellT = Mathf.Clamp01((age - travel - GrowTime) / SwellTime);    // inflate window
+                float s2 = Mathf.Clamp01(swellT / 0.25f);                              // first 25%: slight growth
+                // Example: swellT 0.625 gives 0.5 before the power, about 0.22 after.
+                float fat = Mathf.Pow(Mathf.Clamp01((swellT - 0.25f) / 0.75f), 2.2f);  // 25-100% normal inflation
                 // Fat is static, so with several statues it holds whichever one wrote last this
                 // frame.
                 Fat = fat;
@@ -442,9 +442,9 @@ namespace DeidaraMod
                             dir * 2.5f + Vector3.up * 0.8f, Random.Range(0.8f, 1.4f), Random.Range(0.6f, 0.9f), 20f);
                     }
                 }
-                if (msg > 0.35f && Time.time >= nextCrack)   // crack bursts, faster as the swell proceeds
+                if (swellT > 0.35f && Time.time >= nextCrack)   // crack bursts, faster as the swell proceeds
                 {
-                    nextCrack = Time.time + Mathf.Lerp(0.25f, 0.05f, msg);
+                    nextCrack = Time.time + Mathf.Lerp(0.25f, 0.05f, swellT);
                     var lp = statueBase + Vector3.up * Random.Range(1f, 9f) * fac + Random.insideUnitSphere * 2f * fac * 0.6f;
                     float f = Mathf.Sqrt(fac);
                     for (int i = 0; i < 3; i++) Fx.One(ClayFx.Chalk, lp, Random.onUnitSphere * 3f * f, Random.Range(0.8f, 1.6f) * f, 0.6f, 20f);

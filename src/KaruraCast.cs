@@ -58,9 +58,9 @@ namespace DeidaraMod
                     Vector3 dir = r.direction; dir.y = 0; dir = dir.sqrMagnitude > 1e-4f ? dir.normalized : characterBody.transform.forward;
                     bool mounted = DragonRide.Mounted(characterBody);
                     // flown spits reach farther
-                    float rng = mounted ? 90f : 40f; RaycastHit hit;
+                    float range = mounted ? 90f : 40f; RaycastHit hit;
                     // A miss lands 14 units ahead of the feet.
-                    Vector3 target = Combat.AimHit(r, characterBody, rng, out hit, true) ? hit.point : (characterBody.footPosition + dir * 14f);
+                    Vector3 target = Combat.AimHit(r, characterBody, range, out hit, true) ? hit.point : (characterBody.footPosition + dir * 14f);
                     Vector3 flat = target - characterBody.footPosition; flat.y = 0;
                     // A target closer than 8 units horizontally is pushed out to 9, so the spit
                     // never lands at the character's feet.

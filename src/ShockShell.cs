@@ -63,11 +63,11 @@ public sealed class ShockShell : MonoBehaviour
             };
             var px = new Color[n * n];
             // The fixed seed bakes the same texture every run.
-            var re = new System.Random(23);
+            var rng = new System.Random(23);
             float[,] grid = new float[cells, cells];
             for (int i = 0; i < cells; i++)
             for (int j = 0; j < cells; j++)
-                grid[i, j] = (float)re.NextDouble();
+                grid[i, j] = (float)rng.NextDouble();
             for (int y = 0; y < n; y++)
             for (int x = 0; x < n; x++)
             {

@@ -37,16 +37,15 @@ namespace DeidaraMod
         /// Cloud radius is spread times 0.45 clamped to 8..26, scaled from 0.7 at n = 12 up to 1 at
         /// n = 30. Spread 37 gives 16.65, so 11.66 at n = 12 and 16.65 at n = 30.
         /// </summary>
-        float Rf => Mathf.Clamp(spread * 0.45f, 8f, 26f) * Mathf.Lerp(0.7f, 1f, Mathf.Clamp01((n - 12) / 18f));
+        float CloudRadius => Mathf.Clamp(spread * 0.45f, 8f, 26f) * Mathf.Lerp(0.7f, 1f, Mathf.Clamp01((n - 12) / 18f));
 
         void Cloud()
         {
-            var c = Combat.Ground(data.origin + Vector3.up * 2f, 30f) + Vector3.up * 1.5f; float r = Rf; bool big = n >= 30;
+            var c = Combat.Ground(data.origin + Vector3.up * 2f, 30f) + Vector3.up * 1.5f; float r = CloudRadius; bool big = n >= 30;
             Fx.One(ClayFx.Core, c + Vector3.up * r * .3f, Vector3.zero, r * (big ? .8f : .6f), big ? .14f : .12f, 0f);
             if (big) flash = ClayFx.FlashLight(gameObject, r * 3f, new Color(1f, .8f, .5f), true);
             ShockRing.Spawn(c, r * (big ? 2.6f : 1.8f), false, big ? .4f : .3f, new Color(1f, .92f, .75f, big ? 1f : .8f), 2f);
-            int ng = big ? 46 : 22;
-            for (int i = 0; i < ng; i++)
+            for (int i = 0; i < (big ? 46 : 22); i++)
             {
                 // Folding y upward and adding 0.1 keeps every puff above the horizon before
                 // normalizing.
@@ -74,7 +73,7 @@ namespace DeidaraMod
             // to the hit time so the first batch is not delayed.
             if (t > 1.6f || Age < nextRoll) return;
             nextRoll = Age + .05f;
-            float r = Rf; var c = data.origin;
+            float r = CloudRadius; var c = data.origin;
             for (int i = 0; i < (n >= 30 ? 4 : 2); i++)
             {
                 var a = Random.insideUnitCircle * r * .5f;
@@ -101,18 +100,18 @@ namespace DeidaraMod
             life = .6f;
             // A scale floor of 0.6 keeps small hits visible.
             float s = Mathf.Max(0.6f, data.scale);
-            var t = data.origin;
-            Fx.One(ClayFx.Fire, t, Vector3.zero, .9f * s, .12f, 0f);
-            Fx.One(ClayFx.Fire, t, Random.insideUnitSphere, .6f * s, .18f, 0f);
+            var at = data.origin;
+            Fx.One(ClayFx.Fire, at, Vector3.zero, .9f * s, .12f, 0f);
+            Fx.One(ClayFx.Fire, at, Random.insideUnitSphere, .6f * s, .18f, 0f);
             for (int i = 0; i < 4; i++)
             {
                 var d = Random.onUnitSphere;
-                Fx.One(ClayFx.Chalk, t + d * .2f, d * 1.5f, .5f * s, Random.Range(.35f, .5f), 30f);
+                Fx.One(ClayFx.Chalk, at + d * .2f, d * 1.5f, .5f * s, Random.Range(.35f, .5f), 30f);
             }
             for (int i = 0; i < 6; i++)
             {
                 var d = Random.onUnitSphere;
-                Fx.One(ClayFx.Embers, t, d * Random.Range(3f, 6f), .08f, Random.Range(.2f, .35f), 0f);
+                Fx.One(ClayFx.Embers, at, d * Random.Range(3f, 6f), .08f, Random.Range(.2f, .35f), 0f);
             }
         }
     }
@@ -164,11 +163,11 @@ namespace DeidaraMod
             // The radius is never below 10, whatever scale is passed.
             R = Mathf.Max(10f, data.scale); at = data.origin;
             light = ClayFx.FlashLight(gameObject, R * 3f, new Color(1f, .78f, .45f), true);
-            var smoke = ClayFx.Fire;
+            var fire = ClayFx.Fire;
             var shock = ClayFx.Ball;
             for (int i = 0; i < 6; i++) Fx.One(ClayFx.Core, at + Vector3.up * R * .14f + Random.insideUnitSphere * R * .08f,
                 Random.insideUnitSphere * R * .1f, R * Random.Range(.55f, .75f), Random.Range(.16f, .26f), 0f);
-            for (int i = 0; i < 7; i++) Fx.One(smoke, at + Vector3.up * R * .18f + Random.insideUnitSphere * R * .12f,
+            for (int i = 0; i < 7; i++) Fx.One(fire, at + Vector3.up * R * .18f + Random.insideUnitSphere * R * .12f,
                 Random.insideUnitSphere * R * .2f, R * Random.Range(.7f, .9f), Random.Range(.3f, .45f), 20f);
             for (int i = 0; i < 60; i++)
             {
@@ -196,10 +195,10 @@ namespace DeidaraMod
         void LateUpdate()
         {
             float t = Age;
-            var big = ClayFx.Ball;
+            var ball = ClayFx.Ball;
             var smoke = ClayFx.Smoke; var dark = ClayFx.DustDark;
             // Ramps to 8 over 0.05 s, then fades over 0.7 s.
-            if ((bool)light) light.intensity = t < .05f ? 8f * t / .05f : 8f * Mathf.Clamp01(1f - (t - .05f) / .7f);
+            if (light) light.intensity = t < .05f ? 8f * t / .05f : 8f * Mathf.Clamp01(1f - (t - .05f) / .7f);
             // One-shot smoke layer, added once the fireball has had 0.35 s to expand.
             if (!cooled && t > .35f)
             {
@@ -226,7 +225,7 @@ namespace DeidaraMod
                     float th = Random.value * Mathf.PI * 2f, el = Random.value * Random.value * .9f;
                     var d = new Vector3(Mathf.Cos(th) * Mathf.Cos(el), Mathf.Sin(el), Mathf.Sin(th) * Mathf.Cos(el));
                     var p = at + d * rr + Vector3.up * 1.5f;
-                    Fx.One(age01 < .35f ? big : dark, p, d * R * .5f + Vector3.up * 2f,
+                    Fx.One(age01 < .35f ? ball : dark, p, d * R * .5f + Vector3.up * 2f,
                         R * Random.Range(.2f, .3f) * (.75f + .5f * age01), Random.Range(1f, 1.5f) + age01 * 1.2f, 15f);
                     if (age01 < .5f && i % 5 == 0)
                         Fx.One(ClayFx.Fire, p, d * R * .3f, R * .22f, .25f, 20f);
