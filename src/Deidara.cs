@@ -88,7 +88,7 @@ namespace DeidaraMod
                 if (base.isAuthority)
                 {
                     base.characterMotor.disableAirControlUntilCollision = true;
-                    base.characterMotor.Motor.ForceUnground();     
+                    base.characterMotor.Motor.ForceUnground();
                     // Mounting always lifts off with at least 9 upward speed.
                     vel.y = Mathf.Max(vel.y, 9f);
                 }
@@ -105,7 +105,7 @@ namespace DeidaraMod
                 cam = base.cameraTargetParams.AddParamsOverride(
                     new CameraTargetParams.CameraParamsOverrideRequest { cameraParamsData = cp, priority = 1f }, 0.6f);
             }
-                        Fx.Emit(ClayFx.Poof, base.characterBody.footPosition, 4f, Vector3.zero, 0f, null);
+            Fx.Emit(ClayFx.Poof, base.characterBody.footPosition, 4f, Vector3.zero, 0f, null);
             if (base.isAuthority || NetworkServer.active)
             {
                 base.characterBody.bodyFlags = base.characterBody.bodyFlags | CharacterBody.BodyFlags.IgnoreFallDamage;
@@ -120,7 +120,7 @@ namespace DeidaraMod
         /// </summary>
         public override void ProcessJump()
         {
-                    }
+        }
 
         public override void Update()
         {
@@ -128,7 +128,7 @@ namespace DeidaraMod
             // Re-applies the heading from the last physics tick on every frame.
             if (base.isAuthority && hasFace && base.characterDirection)
             {
-                                base.characterDirection.moveVector = lastFace;
+                base.characterDirection.moveVector = lastFace;
             }
         }
 
@@ -152,8 +152,8 @@ namespace DeidaraMod
             fwd = fwd.sqrMagnitude > 1e-4f ? fwd.normalized : base.characterDirection.forward;
             Vector3 right = Vector3.Cross(Vector3.up, fwd);
             Vector3 rawIn = base.inputBank.moveVector;
-                        Vector3 f = new Vector3(Vector3.Dot(rawIn, right), Vector3.Dot(rawIn, fwd));
-                        Vector3 moveWorld = fwd * f.y + right * f.x;
+            Vector3 f = new Vector3(Vector3.Dot(rawIn, right), Vector3.Dot(rawIn, fwd));
+            Vector3 moveWorld = fwd * f.y + right * f.x;
             float throttle = Mathf.Clamp01(moveWorld.magnitude);
 
             climbing = base.inputBank.jump.down;
@@ -195,13 +195,13 @@ namespace DeidaraMod
             float target = (sprint ? Tuning.RideSprint.Value : Tuning.RideSpeed.Value) * Mathf.Max(0.6f, mul);
 
             Vector3 want = moveWorld.sqrMagnitude > 1e-4f ? moveWorld.normalized * throttle * target : Vector3.zero;
-                        float pitch = Mathf.Asin(Mathf.Clamp(aim.y, -1f, 1f));
+            float pitch = Mathf.Asin(Mathf.Clamp(aim.y, -1f, 1f));
             // Vertical speed follows aim pitch only while pushing forward: aiming 30° up at full
             // forward and throttle gives 0.45 of target.
             want.y = Mathf.Sin(pitch) * target * Mathf.Clamp01(f.y) * 0.9f;
             if (climbing)
             {
-                                wingT += dt / WingPeriod;
+                wingT += dt / WingPeriod;
                 // Only the positive half of the sine counts, so climb varies between 0.55 and 1.45
                 // times RideClimb over each WingPeriod.
                 float flap = Mathf.Max(0f, Mathf.Sin(wingT * Mathf.PI * 2f));
@@ -209,11 +209,11 @@ namespace DeidaraMod
             }
             else
             {
-                                wingT = 0f;
+                wingT = 0f;
             }
             if (descending)
             {
-                                float ground = 40f;
+                float ground = 40f;
                 if (Physics.Raycast(transform.position, Vector3.down, out RaycastHit g, 40f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
                     ground = g.distance;
@@ -233,7 +233,7 @@ namespace DeidaraMod
             // Exponential smoothing that holds the same rate at any tick length: with Accel 2.6
             // and dt 0.02, each tick covers about 5% of the gap.
             float ax = 1f - Mathf.Exp(-(sprint ? SprintAccel : Accel) * dt);
-                        Vector3 nxz = Vector3.Lerp(new Vector3(vel.x, 0f, vel.z), new Vector3(want.x, 0f, want.z), ax);
+            Vector3 nxz = Vector3.Lerp(new Vector3(vel.x, 0f, vel.z), new Vector3(want.x, 0f, want.z), ax);
             // Vertical speed responds faster while climbing or descending than while hovering.
             float ny = Mathf.Lerp(vel.y, want.y, 1f - Mathf.Exp(-((climbing || descending) ? 4f : HoverDamp) * dt));
             vel = new Vector3(nxz.x, ny, nxz.z);
@@ -245,7 +245,7 @@ namespace DeidaraMod
             base.characterMotor.moveDirection = Vector3.zero;
             if (base.characterMotor.isGrounded)
             {
-                                base.characterMotor.Motor.ForceUnground();
+                base.characterMotor.Motor.ForceUnground();
             }
             // Physics.gravity points down, so subtracting one tick of it adds upward speed; this
             // offsets the gravity applied while the motor is ungrounded, so the body moves at vel.
@@ -253,11 +253,11 @@ namespace DeidaraMod
 
             if (base.characterDirection)
             {
-                                // The ride faces its travel direction only above 2 horizontal
-                                // speed. Slower than that, it faces the aim heading.
-                                var face = nxz.sqrMagnitude > 4f ? nxz.normalized : fwd;
+                // The ride faces its travel direction only above 2 horizontal
+                // speed. Slower than that, it faces the aim heading.
+                var face = nxz.sqrMagnitude > 4f ? nxz.normalized : fwd;
                 base.characterDirection.forward = face;
-                                base.characterDirection.moveVector = face;
+                base.characterDirection.moveVector = face;
                 lastFace = face;
                 hasFace = true;
             }
@@ -279,7 +279,7 @@ namespace DeidaraMod
             }
             if (base.characterBody)
             {
-                                Fx.Emit(ClayFx.Poof, base.characterBody.footPosition + Vector3.down * 2f, 5f, Vector3.zero, 1f, null);
+                Fx.Emit(ClayFx.Poof, base.characterBody.footPosition + Vector3.down * 2f, 5f, Vector3.zero, 1f, null);
                 // Fall damage stays off after dismount until SafeLanding sees a landing.
                 base.characterBody.gameObject.AddComponent<SafeLanding>();
             }
