@@ -110,8 +110,7 @@ namespace DeidaraMod
             if (body) Wear((int)body.skinIndex);
             if (!display) return;
             // The lobby holds the character-select pose.
-            var st = Anim["charsel11"];
-            st.wrapMode = WrapMode.ClampForever;
+            Anim["charsel11"].wrapMode = WrapMode.ClampForever;
             Anim.Play("charsel11");
         }
 

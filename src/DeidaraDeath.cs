@@ -131,7 +131,7 @@ namespace DeidaraMod
                 // The ring widens over the first seconds, so victims line up in it as the wave meets them.
                 float r = Mathf.Min(radius, 10f + (radius - 10f) * Mathf.Clamp01(since / ClayFx.C0RingTime));
                 var hits = Physics.OverlapSphere(at, r, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
-                int shown = 0;
+                int hitCount = 0;
                 foreach (var c in hits)
                 {
                     var hb = c.GetComponent<HurtBox>();
@@ -168,7 +168,7 @@ namespace DeidaraMod
                     if (Combat.Trace != null) Combat.Trace("DAMAGE source=C0 slot=Special victim=" + (vb ? vb.name : hb.healthComponent.name) + " attacker=" + (attacker ? attacker.name : "none") + " proc=1 rejected=" + info.rejected);
                     // At most 13 victims per tick; the rest are not yet in done and are hit on
                     // later ticks.
-                    if (++shown > 12) break;
+                    if (++hitCount > 12) break;
                 }
                 // Removed 0.3 s after the ring is full; OnDestroy then frees the body.
                 if (since > ClayFx.C0RingTime + 0.3f) { Plugin.Log.LogInfo("DEIDARA_C0 done victims=" + done.Count + " onHit=" + OnHitCalls + " skipped=" + OnHitSkipped + " attackerAlive=" + (bool)attacker); Destroy(gameObject); }

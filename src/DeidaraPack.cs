@@ -79,10 +79,10 @@ namespace DeidaraMod
                         // A negative index means the array is absent (null). Otherwise the mesh
                         // holds the pool array itself, so meshes that use the same index share one
                         // array.
-                        mesh.v = CopyF(floats, r.ReadInt32()); mesh.n = CopyF(floats, r.ReadInt32());
-                        mesh.uv = CopyF(floats, r.ReadInt32()); mesh.bw = CopyF(floats, r.ReadInt32());
-                        mesh.bi = CopyI(ints, r.ReadInt32());
-                        mesh.tri = CopyI(ints, r.ReadInt32());
+                        mesh.v = SliceF(floats, r.ReadInt32()); mesh.n = SliceF(floats, r.ReadInt32());
+                        mesh.uv = SliceF(floats, r.ReadInt32()); mesh.bw = SliceF(floats, r.ReadInt32());
+                        mesh.bi = SliceI(ints, r.ReadInt32());
+                        mesh.tri = SliceI(ints, r.ReadInt32());
                         model.meshes[i] = mesh;
                     }
                     model.clips = new ClipData[r.ReadInt32()];
@@ -102,7 +102,7 @@ namespace DeidaraMod
                         // Channels 0-2 are position, 3-6 rotation and 7-9 scale. Mode 0 is one
                         // constant for every frame, and any other mode is a float slice index.
                         for (int b = 0; b < bones; b++)
-                            for (int s = 0; s < 10; s++)
+                            for (int ch = 0; ch < 10; ch++)
                             {
                                 byte mode = r.ReadByte();
                                 float constant = 0f; float[] track = null;
@@ -118,9 +118,9 @@ namespace DeidaraMod
                                 {
                                     var pose = clip.frames[f].bones[b];
                                     float v = track == null ? constant : track[f];
-                                    if (s < 3) pose.p[s] = v;
-                                    else if (s < 7) pose.q[s - 3] = v;
-                                    else pose.s[s - 7] = v;
+                                    if (ch < 3) pose.p[ch] = v;
+                                    else if (ch < 7) pose.q[ch - 3] = v;
+                                    else pose.s[ch - 7] = v;
                                 }
                             }
                         model.clips[i] = clip;
@@ -173,7 +173,7 @@ namespace DeidaraMod
             return a;
         }
 
-        static float[] CopyF(float[][] pool, int index) => index < 0 ? null : pool[index];
-        static int[] CopyI(int[][] pool, int index) => index < 0 ? null : pool[index];
+        static float[] SliceF(float[][] pool, int index) => index < 0 ? null : pool[index];
+        static int[] SliceI(int[][] pool, int index) => index < 0 ? null : pool[index];
     }
 }

@@ -64,16 +64,16 @@ namespace DeidaraMod
             // The first step after enabling only records the position, so stale positions never
             // make a velocity spike.
             if (!primed) { primed = true; lastPosition = pos; raw = smooth = Vector3.zero; return; }
-            var delta = (pos - lastPosition) / dt;
+            var vel = (pos - lastPosition) / dt;
             lastPosition = pos;
             // 22500 is 150 squared. Faster jumps are treated as teleports and clear the estimate.
-            if (delta.sqrMagnitude > 22500f) { raw = smooth = Vector3.zero; return; }
-            raw = delta;
+            if (vel.sqrMagnitude > 22500f) { raw = smooth = Vector3.zero; return; }
+            raw = vel;
             // The blend is frame-rate independent. At dt 0.02 it moves about 36% toward the new
             // sample.
-            smooth = Vector3.Lerp(smooth, delta, 1f - Mathf.Exp(-dt * 22f));
+            smooth = Vector3.Lerp(smooth, vel, 1f - Mathf.Exp(-dt * 22f));
             bool grounded = Grounded;
-            if (grounded && !wasGrounded) smooth.y = delta.y; // snap-to-ground reads as jitter, not motion
+            if (grounded && !wasGrounded) smooth.y = vel.y; // snap-to-ground reads as jitter, not motion
             wasGrounded = grounded;
 
             float recentLow = float.MaxValue;
@@ -83,15 +83,15 @@ namespace DeidaraMod
                 // The count clears once grounded and more than 0.2 seconds past the last jump.
                 if (Time.time - lastJumpAt > 0.2f) JumpCount = 0;
             }
-            else if (delta.y > 2f && delta.y - recentLow > 7f && Time.time - lastJumpAt > 0.25f)
+            else if (vel.y > 2f && vel.y - recentLow > 7f && Time.time - lastJumpAt > 0.25f)
             {
                 JumpCount++;
                 JumpSerial++;
                 lastJumpAt = Time.time;
                 // Filling the history with the new speed keeps the same rise from counting twice.
-                for (int i = 0; i < recentVy.Length; i++) recentVy[i] = delta.y;
+                for (int i = 0; i < recentVy.Length; i++) recentVy[i] = vel.y;
             }
-            recentVy[recentAt] = delta.y;
+            recentVy[recentAt] = vel.y;
             recentAt = (recentAt + 1) % recentVy.Length;
         }
     }

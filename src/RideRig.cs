@@ -42,7 +42,7 @@ namespace DeidaraMod
         Quaternion seatRot;
         bool seatKnown;
         float fullOverNow = 1f;
-        ManualLogSource DR => Plugin.Log;
+        ManualLogSource Log => Plugin.Log;
 
         public static Vector3 LastSaddleOffset;
         public static int HideToggles;
@@ -65,7 +65,7 @@ namespace DeidaraMod
         public void Shoot()
         {
             // Float counter, capped at stock, so fractional refunds in Tick add up.
-            shotsUsed = Mathf.Min((float)Tuning.ShotStock.Value, shotsUsed + 1f);
+            shotsUsed = Mathf.Min(Tuning.ShotStock.Value, shotsUsed + 1f);
             lastShot = Time.time;
         }
 
@@ -170,11 +170,11 @@ namespace DeidaraMod
             if (danim && v.Anim)
             {
                 float w = 0f;
-                foreach (AnimationState s2 in v.Anim)
+                foreach (AnimationState state in v.Anim)
                 {
-                    if (s2.enabled && s2.weight > 0f && danim[s2.name] != null)
+                    if (state.enabled && state.weight > 0f && danim[state.name] != null)
                     {
-                        w += s2.weight;
+                        w += state.weight;
                     }
                 }
                 // Dragon weights are renormalised over rider states that have a matching dragon
@@ -316,14 +316,14 @@ namespace DeidaraMod
                 rr[i] = rks[i].localRotation;
                 rscl[i] = rks[i].localScale;
             }
-            Vector3[] sp = new Vector3[dks.Length];
-            Quaternion[] sr = new Quaternion[dks.Length];
-            Vector3[] sscl = new Vector3[dks.Length];
+            Vector3[] dp = new Vector3[dks.Length];
+            Quaternion[] dr = new Quaternion[dks.Length];
+            Vector3[] dscl = new Vector3[dks.Length];
             for (int i = 0; i < dks.Length; i++)
             {
-                sp[i] = dks[i].localPosition;
-                sr[i] = dks[i].localRotation;
-                sscl[i] = dks[i].localScale;
+                dp[i] = dks[i].localPosition;
+                dr[i] = dks[i].localRotation;
+                dscl[i] = dks[i].localScale;
             }
             int n = Mathf.Max(1, SeatSamples);
             Vector3[] seats = new Vector3[n];
@@ -368,7 +368,7 @@ namespace DeidaraMod
             seatKnown = true;
             SeatRef = seatLocal;
             SeatCalibrations++;
-            DR.LogInfo("DEIDARA_RIDE seat samples" + sb.ToString());
+            Log.LogInfo("DEIDARA_RIDE seat samples" + sb.ToString());
             // SampleAnimation overwrote both hierarchies, so every transform is restored only
             // after all reads are done.
             for (int i = 0; i < rks.Length; i++)
@@ -379,11 +379,11 @@ namespace DeidaraMod
             }
             for (int i = 0; i < dks.Length; i++)
             {
-                dks[i].localPosition = sp[i];
-                dks[i].localRotation = sr[i];
-                dks[i].localScale = sscl[i];
+                dks[i].localPosition = dp[i];
+                dks[i].localRotation = dr[i];
+                dks[i].localScale = dscl[i];
             }
-            DR.LogInfo("DEIDARA_RIDE seat reference (awanut0 mean of " + n + ") local=" + seatLocal.ToString("F4") + " scale=" + s);
+            Log.LogInfo("DEIDARA_RIDE seat reference (awanut0 mean of " + n + ") local=" + seatLocal.ToString("F4") + " scale=" + s);
         }
 
         void Seat(CharVisual v, float w)
@@ -455,10 +455,10 @@ namespace DeidaraMod
             rends = dragon.GetComponentsInChildren<Renderer>(true);
             if (danim)
             {
-                foreach (AnimationState s1 in danim)
+                foreach (AnimationState state in danim)
                 {
                     // Loop wrap lets copied rider times beyond a dragon clip's length wrap around.
-                    s1.wrapMode = WrapMode.Loop;
+                    state.wrapMode = WrapMode.Loop;
                 }
             }
             foreach (Transform st in dragon.GetComponentsInChildren<Transform>(true))
@@ -490,7 +490,7 @@ namespace DeidaraMod
             {
                 tailScale[i] = tail[i].localScale;
             }
-            DR.LogInfo("DEIDARA_RIDE dragon built scale=" + s + " tail=" + tail.Length + " head=" + (dhead ? dhead.name : "none") + " jaw=" + (djaw ? djaw.name : "none"));
+            Log.LogInfo("DEIDARA_RIDE dragon built scale=" + s + " tail=" + tail.Length + " head=" + (dhead ? dhead.name : "none") + " jaw=" + (djaw ? djaw.name : "none"));
         }
     }
 }
