@@ -15,9 +15,9 @@ namespace DeidaraMod
         public sealed class Spec
         {
             public string clip;
-            public float s;
+            public float start;
             public float hit;
-            public float e;
+            public float end;
             public float tail;
             public float pre;
             public float post;
@@ -30,9 +30,9 @@ namespace DeidaraMod
         /// </summary>
         public static readonly Spec[] Specs = new[]
         {
-            new Spec { clip = "cmb00", s = 1f,  hit = 8f,  e = 15f, tail = 30f, pre = 0.22f, post = 0.30f, swing = "SwingS" },
-            new Spec { clip = "cmb01", s = 2f,  hit = 9f,  e = 18f, tail = 30f, pre = 0.24f, post = 0.34f, swing = "SwingM" },
-            new Spec { clip = "cmb02", s = 3f,  hit = 13f, e = 20f, tail = 34f, pre = 0.28f, post = 0.44f, swing = "SwingL" },
+            new Spec { clip = "cmb00", start = 1f,  hit = 8f,  end = 15f, tail = 30f, pre = 0.22f, post = 0.30f, swing = "SwingS" },
+            new Spec { clip = "cmb01", start = 2f,  hit = 9f,  end = 18f, tail = 30f, pre = 0.24f, post = 0.34f, swing = "SwingM" },
+            new Spec { clip = "cmb02", start = 3f,  hit = 13f, end = 20f, tail = 34f, pre = 0.28f, post = 0.44f, swing = "SwingL" },
         };
 
         public static int Hits { get => Specs.Length; }
@@ -106,13 +106,13 @@ namespace DeidaraMod
             if (cv && cv.Anim && cv.Anim[spec.clip])
             {
                 // Held to the hit then slams through the tail.
-                float hitWall = hitAge + (spec.e - spec.hit) / 30f * Scale * 0.9f;
+                float hitWall = hitAge + (spec.end - spec.hit) / 30f * Scale * 0.9f;
                 // Stage 0 at Scale 1: hitWall = 0.22 + 7/30*0.9 = 0.43 s, tailWall = 15/30/1.6 ≈
                 // 0.31 s.
-                float tailWall = (spec.tail - spec.e) / 30f / 1.6f * Scale;
+                float tailWall = (spec.tail - spec.end) / 30f / 1.6f * Scale;
                 gest = new Gesture
                 {
-                    clip = spec.clip, startF = spec.s, endF = spec.e, hitF = spec.hit, hitFrac = hitAge / hitWall,
+                    clip = spec.clip, startF = spec.start, endF = spec.end, hitF = spec.hit, hitFrac = hitAge / hitWall,
                     tailF = spec.tail, tailSeconds = tailWall, playSeconds = hitWall,
                     duration = hitWall + tailWall + 0.08f,
                     fadeIn = Mathf.Min(0.08f, hitAge * 0.5f), fadeOut = 0.14f, fullBodyWhenStill = true,
@@ -197,7 +197,7 @@ namespace DeidaraMod
             float dmg = stage == 0 ? Tuning.M1Hit1.Value : stage == 1 ? Tuning.M1Hit2.Value : Tuning.M1Hit3.Value;
             List<HurtBox> boxes = Combat.Front(self, self.footPosition, dir, Reach, 62f, -1.2f, 3f);
             bool crit = self.RollCrit();
-            HurtBox bug = null; float bugScore = float.MaxValue; int hits = 0;
+            HurtBox beetleTarget = null; float beetleScore = float.MaxValue; int hits = 0;
             foreach (var hb in boxes)
             {
                 Vector3 point = Combat.Point(hb, self.corePosition);
@@ -214,20 +214,19 @@ namespace DeidaraMod
                     // Horizontal distance plus 0.02 per degree off the swing line. Example: 3 m at
                     // 45° scores 3.9. The lowest-scoring live target gets the charge.
                     float sc = flat.magnitude + Vector3.Angle(flat, dir) * 0.02f;
-                    if (sc < bugScore && hb.healthComponent && hb.healthComponent.alive) { bugScore = sc; bug = hb; }
+                    if (sc < beetleScore && hb.healthComponent && hb.healthComponent.alive) { beetleScore = sc; beetleTarget = hb; }
                 }
             }
             if (hits > 0) Snd.Sfx(stage == Hits - 1 ? "HitL" : "HitS", gameObject);
 
             // Finisher glues a little clay to its target.
-            if (stage == Hits - 1 && grounded && bug && bug.healthComponent && bug.healthComponent.alive)
+            if (stage == Hits - 1 && grounded && beetleTarget && beetleTarget.healthComponent && beetleTarget.healthComponent.alive)
             {
                 // Only when he was grounded as the swing began. The charge sits on the target's
                 // point nearest slightly above his core.
-                Vector3 at = Combat.Point(bug, self.corePosition + Vector3.up * 0.3f);
-                ClayCharge.SpawnAttached(self, ClayKind.Beetle, bug, at);
-                Vector3 push = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-                bug.healthComponent.TakeDamageForce((push + Vector3.up * 0.45f).normalized * Shove, true, true);
+                Vector3 at = Combat.Point(beetleTarget, self.corePosition + Vector3.up * 0.3f);
+                ClayCharge.SpawnAttached(self, ClayKind.Beetle, beetleTarget, at);
+                beetleTarget.healthComponent.TakeDamageForce((dir + Vector3.up * 0.45f).normalized * Shove, true, true);
             }
         }
 

@@ -242,10 +242,10 @@ namespace DeidaraMod
             if (profile == null || profile.keyboardMap == null || string.IsNullOrEmpty(profile.fileName)) return;
 
             KeyboardMap map = profile.keyboardMap;
-            int[] slot = Slots;
+            int[] actions = Slots;
             bool assigned = false;
             // Repair runs on every apply. Only the restore below is limited to once per profile.
-            foreach (int sk in slot) assigned |= Repair(map, sk);
+            foreach (int action in actions) assigned |= Repair(map, action);
 
             if (checkedProfiles.Add(profile.fileName))
             {
@@ -256,22 +256,22 @@ namespace DeidaraMod
                 string[] wanted = entry.Value.Split(',');
                 for (int i = 0; i < 2; i++)
                 {
-                    if (!Unchosen(map, slot[i], i)) continue;
+                    if (!Unchosen(map, actions[i], i)) continue;
 
                     KeyCode key;
                     ModifierKeyFlags mods;
                     if (wanted.Length == 2 && TryParse(wanted[i], out key, out mods))
                     {
-                        assigned |= Assign(map, slot[i], key, mods, "restoring this profile's own choice");
+                        assigned |= Assign(map, actions[i], key, mods, "restoring this profile's own choice");
                     }
                     else if (entry.Value == "")
                     {
-                        assigned |= Assign(map, slot[i], i == 0 ? KeyCode.X : KeyCode.C, ModifierKeyFlags.None, "first launch default");
+                        assigned |= Assign(map, actions[i], i == 0 ? KeyCode.X : KeyCode.C, ModifierKeyFlags.None, "first launch default");
                     }
                 }
                 // The entry records what the map now holds, including when Assign refused a key.
-                entry.Value = Describe(map, slot[0]) + "," + Describe(map, slot[1]);
-                Log("profile " + profile.fileName + " extra skill 1=" + Describe(map, slot[0]) + " 2=" + Describe(map, slot[1]));
+                entry.Value = Describe(map, actions[0]) + "," + Describe(map, actions[1]);
+                Log("profile " + profile.fileName + " extra skill 1=" + Describe(map, actions[0]) + " 2=" + Describe(map, actions[1]));
             }
 
             if (assigned)
@@ -288,11 +288,11 @@ namespace DeidaraMod
             // Check restores them.
             if (profile == null || profile.keyboardMap == null || !checkedProfiles.Contains(profile.fileName)) return;
             KeyboardMap map = profile.keyboardMap;
-            int[] slot = Slots;
+            int[] actions = Slots;
             // The single | makes both slots get repaired even when the first one changed.
-            if (Repair(map, slot[0]) | Repair(map, slot[1])) profile.RequestEventualSave();
+            if (Repair(map, actions[0]) | Repair(map, actions[1])) profile.RequestEventualSave();
             ConfigEntry<string> entry = Entry(profile);
-            string value = Describe(map, slot[0]) + "," + Describe(map, slot[1]);
+            string value = Describe(map, actions[0]) + "," + Describe(map, actions[1]);
             if (entry.Value != value)
             {
                 entry.Value = value;

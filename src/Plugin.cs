@@ -127,8 +127,8 @@ namespace DeidaraMod
 
             // Display: a copy of the commando display with its animators switched off.
             Display = PrefabAPI.InstantiateClone(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterDisplays/CommandoDisplay"), "DeidaraDisplay", false);
-            var dcm = Display.GetComponentInChildren<CharacterModel>(true);
-            CharVisual.Build(dcm ? dcm.gameObject : Display, true);
+            var displayModel = Display.GetComponentInChildren<CharacterModel>(true);
+            CharVisual.Build(displayModel ? displayModel.gameObject : Display, true);
             // The commando controller is cleared as well as disabled, so nothing animates the new
             // model.
             foreach (var a in Display.GetComponentsInChildren<Animator>(true)) { a.enabled = false; a.runtimeAnimatorController = null; }
